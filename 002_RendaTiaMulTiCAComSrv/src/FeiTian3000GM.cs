@@ -1,0 +1,115 @@
+using System;
+using System.Text;
+using System.Linq;
+using System.Windows.Forms;
+using System.Collections.Generic;
+using RendaTia.MulTiCACore;
+
+namespace RendaTia.MulTiCAComSrv
+{
+    /// <summary>
+    /// 飞天3000GM
+    /// </summary>
+    sealed class FeiTian3000GM : Key
+    {
+        public FeiTian3000GM() : base(Application.StartupPath + Properties.Settings.Default.PATH_FT3000GM)
+        {
+
+        }
+
+        /// <summary>
+        /// 获取钥匙类型
+        /// </summary>
+        /// <returns>钥匙类型</returns>
+        public override String GetKeyType()
+        {
+            return "FeiTian3000GM";
+        }
+
+        /// <summary>
+        /// 获取钥匙名称
+        /// </summary>
+        /// <returns>钥匙名称列表</returns>
+        public override String[] GetKeyNameList()
+        {
+            uint Count = 260;
+            uint Result;
+            byte[] Buffer = new Byte[Count];
+            // Count holds the length the library reports back, and on success that length decides
+            // how much of the buffer is decoded.
+            Result = EnumDevAPI.Invoke(true, Buffer, out Count);
+            if (Result != SOF_ERROR_CONST.SAR_OK)
+            {
+                Logger.Log(String.Format("SKF_EnumDev Fail! ErrorCode:0x{0}", Result.ToString("X8")));
+                return new String[] { };
+            }
+            else if (Count > 1)
+            {
+                // The list is NUL-separated and ends in a double NUL; dropping the last two bytes
+                // keeps a trailing empty name out, so "A\0B\0\0" (Count 5) splits into "A" and
+                // "B".
+                return Encoding.UTF8.GetString(Buffer.Take((int)Count - 2).ToArray()).Split('\0');
+            }
+            else
+            {
+                return new String[] { };
+            }
+        }
+
+        /// <summary>
+        /// WaitForDevEvent
+        /// </summary>
+        /// <returns></returns>
+        public override WaitForDevEventArg WaitForDevEvent()
+        {
+            uint Count = 260;
+            uint Result;
+            uint Event;
+            byte[] Buffer = new Byte[Count];
+            Result = WaitForDevEventAPI.Invoke(Buffer, out Count, out Event);
+            if (Result != SOF_ERROR_CONST.SAR_OK)
+            {
+                Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
+                // A failed wait is reported as event 1 with an empty name, which callers cannot
+                // tell from a real event 1.
+                return new WaitForDevEventArg("", 1);
+            }
+            else
+            {
+                // Count - 1 drops the single trailing NUL of the device name this library returns.
+                return new WaitForDevEventArg(Encoding.UTF8.GetString(Buffer.Take((int)Count - 1).ToArray()), (int)Event);
+            }
+        }
+
+        /// <summary>
+        /// 初始化读章接口
+        /// </summary>
+        /// <returns></returns>
+        protected override Dictionary<String, IReadStamp> InitIReadStampList()
+        {
+            Dictionary<String, IReadStamp> ReadStampList = new Dictionary<String, IReadStamp>();
+            String Cfg = Properties.Settings.Default.PATH_FT3000GM_SEAL;
+            // The setting is a ';'-separated list of "path:name" pairs; the path is relative to
+            // the startup folder and the name becomes the dictionary key.
+            String[] CfgLP = Cfg.Split(new char[] { ';' });
+            String[] CfgLPE;
+            for (int i = 0; i < CfgLP.Length; i++)
+            {
+                CfgLPE = CfgLP[i].Split(new char[] { ':' });
+                // Entries with an empty path or not exactly one ':' are logged and skipped rather
+                // than stopping the load.
+                if (!String.IsNullOrEmpty(CfgLPE[0]) && CfgLPE.Length == 2)
+                {
+                    // Add throws on a repeated name, so each name may appear once in the setting.
+                    ReadStampList.Add(CfgLPE[1], new ReadStamp(Application.StartupPath + CfgLPE[0]));
+                    Logger.Log(String.Format("已加载[{0}]的读章接口：{1}", CfgLPE[1], Application.StartupPath + CfgLPE[0]));
+                }
+                else
+                {
+                    Logger.Log(String.Format("[{0}]配置错误，无法加载读章接口", CfgLP[i]));
+                }
+            }
+            return ReadStampList;
+        }
+    }
+}

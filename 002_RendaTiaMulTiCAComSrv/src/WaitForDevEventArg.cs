@@ -1,0 +1,16 @@
+using System;
+
+namespace RendaTia.MulTiCAComSrv
+{
+    struct WaitForDevEventArg
+    {
+        public readonly string KeyName;
+        public readonly bool IsInsert;
+
+        public WaitForDevEventArg(String Name, int Type)
+        {
+            KeyName = Name;
+            IsInsert = Type == 1 ? true : false;
+        }
+    }
+}
