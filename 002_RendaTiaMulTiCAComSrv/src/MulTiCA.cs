@@ -6,6 +6,7 @@ namespace RendaTia.MulTiCAComSrv
 {
     [ComVisible(true)]
     [Guid("27540C02-1841-4C0E-8E2A-5FB7F8EA7A58")]
+    [ProgId("MulTiCA.MulTiCACom")]
     [ClassInterface(ClassInterfaceType.None)]
     [ComDefaultInterface(typeof(IMulTiCA))]
     [ComSourceInterfaces(typeof(IMulTiCAEvent))]    

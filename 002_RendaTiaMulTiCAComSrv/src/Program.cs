@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using RendaTia.MulTiCATools;
 
 namespace RendaTia.MulTiCAComSrv
 {

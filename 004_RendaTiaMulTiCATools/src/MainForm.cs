@@ -66,6 +66,7 @@ namespace RendaTia.MulTiCATools
                 // 绑定事件
                 MulTiCA.CreateInstance().InsertEvent += OnInsertEvent;
                 MulTiCA.CreateInstance().RemoveEvent += OnRemoveEvent;
+                MulTiCA.CreateInstance().StartWebServer();
             }
             catch (Exception ex)
             {

@@ -19,7 +19,7 @@ namespace RendaTia.MulTiCATools
         private void OnInsertEvent(String KeyIndex)
         {
             // The key's info is read before the issuer check, so rejected keys are still queried.
-            MulTiCAInfo usbKeySlstrInfo = new MulTiCAInfo(KeyIndex, MulTiCACom.GetSvcUSBKeyInfoV3(KeyIndex));
+            MulTiCAInfo usbKeySlstrInfo = new MulTiCAInfo(KeyIndex, MulTiCACom.GetKeyInfo(KeyIndex));
             //判断是否是指定颁发者发的key
             if (IssuerCN.Contains(usbKeySlstrInfo.SigningCertificate.Issuer.CN.Trim()))
             {
@@ -105,7 +105,7 @@ namespace RendaTia.MulTiCATools
                 // Late-bound through the ProgID, so every MulTiCACom call is resolved at run time
                 // and a missing member fails only when it is called.
                 MulTiCACom = Activator.CreateInstance(Type.GetTypeFromProgID("MulTiCA.MulTiCACom"));
-                MulTiCACom.Init("MulTiCA");
+                MulTiCACom.ConnectComSrv("RendaTia.MulTiCATools");
                 Logger.Log("MulTiCA组件初始化成功");
             }
             catch (Exception ex)
@@ -115,7 +115,7 @@ namespace RendaTia.MulTiCATools
             }
             // Keys already present are inserted here, before the monitor starts. The monitor's
             // first poll then sees an unchanged string and fires no duplicate events.
-            ProcessedInsertKeyIndexs = MulTiCACom.GetKeyIndexes();
+            ProcessedInsertKeyIndexs = MulTiCACom.GetInsertKeyIndexs();
             if (!String.IsNullOrWhiteSpace(ProcessedInsertKeyIndexs))
             {
                 foreach (string keyIndex in ProcessedInsertKeyIndexs.Split('|'))
@@ -540,7 +540,7 @@ namespace RendaTia.MulTiCATools
         {
             OutMsg = "";
             // A fresh 20-character random challenge, so each online check signs new data.
-            String inMsg = Utils.GetRandomString(20, true);
+            String inMsg = Utils.GetRandomString(20);
             String SignVal = "";
             if (BoxKeyList.Run(ref Index))
             {
@@ -615,7 +615,7 @@ namespace RendaTia.MulTiCATools
             {
                 try
                 {
-                    string keyIndexs = MulTiCACom.GetKeyIndexes();
+                    string keyIndexs = MulTiCACom.GetInsertKeyIndexs();
                     if (ProcessedInsertKeyIndexs != keyIndexs)
                     {
                         // The change check compares the whole '|'-joined strings, and each index

@@ -6,15 +6,11 @@ namespace RendaTia.MulTiCACore
     /// </summary>
     public interface IMulTiCA
     {
-        string GetVersion();
-
         int GetKeyCount();
 
         string EnumKeyToXML();
 
         string EnumKeyToJSON();
-
-        string EnumCA();
 
         string GetSerialNumber(string Index);
 

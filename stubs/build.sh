@@ -1,0 +1,8 @@
+#!/bin/bash
+# 生成本机替身库(stubs/)到输出目录 $1：ole32、kernel32 与 SKF 钥匙库
+set -e
+here=$(cd "$(dirname "$0")" && pwd)
+out=$1
+mkdir -p "$out/SKF"
+gcc -shared -fPIC -O2 -o "$out/libole32.so" "$here/ole32.c"
+gcc -shared -fPIC -O2 -o "$out/libkernel32.so" "$here/kernel32.c" -ldl
