@@ -6,3 +6,5 @@ out=$1
 mkdir -p "$out/SKF"
 gcc -shared -fPIC -O2 -o "$out/libole32.so" "$here/ole32.c"
 gcc -shared -fPIC -O2 -o "$out/libkernel32.so" "$here/kernel32.c" -ldl
+gcc -shared -fPIC -O2 -o "$out/SKF/FT3000GM.dll" "$here/skf/skf.c" -lcrypto
+cp "$out/SKF/FT3000GM.dll" "$out/SKF/HK20045.dll"

@@ -37,19 +37,22 @@ namespace RendaTia.MulTiCAComSrv
     }
 
     /// <summary>
-    /// 印章数据(KG_GetSealInfo)
+    /// 印章数据(KG_GetSealInfo)，印章名称和所有者为UTF-16的定长字符数组
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential)]
     struct KGStampData
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
-        public char[] szStampName;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
-        public char[] szOwnerName;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 128)]
+        private byte[] StampName;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 128)]
+        private byte[] OwnerName;
         public UInt32 dwStampType;
         public UInt32 dwPicWidth;
         public UInt32 dwPicHigth;
         public UInt32 dwPicSize;
+
+        public char[] szStampName { get { return System.Text.Encoding.Unicode.GetChars(StampName); } }
+        public char[] szOwnerName { get { return System.Text.Encoding.Unicode.GetChars(OwnerName); } }
     }
 
     /// <summary>

@@ -47,8 +47,7 @@ namespace RendaTia.MulTiCACore {
         public CertInfo(string Cert) {
             // Throws FormatException when the text is not valid Base64.
             _Cert = Convert.FromBase64String(Cert);
-            _X509 = new X509Certificate2();
-            _X509.Import(_Cert);
+            _X509 = new X509Certificate2(_Cert);
             Subject = new CertDetailsInfo(_X509.Subject);
             Issuer = new CertDetailsInfo(_X509.Issuer);
             Version = _X509.Version.ToString();
