@@ -15,6 +15,7 @@ namespace RendaTia.MulTiCAComSrv
         SKF_DEVINFO? GetDevInfo(SKF_HANDLE Handle);
         byte[] GetCertificate(SKF_HANDLE Handle, bool CertType);
         WaitForDevEventArg WaitForDevEvent();
+        void CancelWaitForDevEvent();
         bool VerifyUserPIN(SKF_HANDLE Handle, string UserPIN, out int RetryCount);
         bool ChangeUserPIN(SKF_HANDLE Handle, string OldUserPIN, string NewUserPIN, out int RetryCount);
         string Signature(SKF_HANDLE Handle, string SignMsg);

@@ -48,6 +48,7 @@ namespace RendaTia.MulTiCAComSrv
                 Logger.Log("已加载钥匙类型：" + Key.GetKeyType());
                 Refresh(Key);
                 new Thread(() => WatchKeys(Key)) { IsBackground = true }.Start();
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Key.CancelWaitForDevEvent();
             }
         }
 

@@ -64,17 +64,17 @@ namespace WebSocketDemo.Handler
                         int.TryParse(data["Parameter"]["posY"].ToString(), out posY);
                         int.TryParse(data["Parameter"]["width"].ToString(), out width);
                         int.TryParse(data["Parameter"]["height"].ToString(), out height);
-                        OCX_Show(posX,posY,width,height, TopMost);
+                        mainform.Invoke(new Action(() => OCX_Show(posX,posY,width,height, TopMost)));
                     }
                     else
                     {
-                        OCX_TopMost(TopMost);
+                        mainform.Invoke(new Action(() => OCX_TopMost(TopMost)));
                     }
                     smessage = JsonConvert.SerializeObject(new Response(method, Result.Success("PDF服务端展示成功")));
                 }
                 else if (method.Equals("ClosePdfService"))
                 {
-                    OCX_Hide(0);
+                    mainform.Invoke(new Action(() => OCX_Hide(0)));
                     smessage = JsonConvert.SerializeObject(new Response(method, Result.Success("PDF服务端隐藏成功")));
                 }
                 else if (method.Equals("EnableToolBarButton"))

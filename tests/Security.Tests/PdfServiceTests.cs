@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using MultiPdfWebsocket;
+using MultiPdfWebsocket.Common;
+using Newtonsoft.Json.Linq;
+using WebSocketSharp;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// One Form1 for all tests, on its own window thread, serving ws://127.0.0.1:10055/MIDEBEXPdfWebsocket/.
+    /// </summary>
+    public class PdfService : IDisposable
+    {
+        public Form1 Form;
+        private readonly WebSocket Client = new WebSocket("ws://127.0.0.1:10055/MIDEBEXPdfWebsocket/");
+        public readonly BlockingCollection<JObject> Messages = new BlockingCollection<JObject>();
+        public readonly string Pdf = Path.Combine(Path.GetTempPath(), "service-test.pdf");
+
+        public PdfService()
+        {
+            File.WriteAllText(Pdf, "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 >> endobj\n"
+                + "3 0 obj << /Type /Page >> endobj\n4 0 obj << /Type /Page >> endobj\n5 0 obj << /Type /Page >> endobj\n% 甲方签字 CONTRACT\n%%EOF\n");
+            ManualResetEvent Shown = new ManualResetEvent(false);
+            Thread Window = new Thread(() =>
+            {
+                Form = new Form1();
+                Form.Shown += (sender, e) => Shown.Set();
+                Application.Run(Form);
+            }) { IsBackground = true };
+            Window.SetApartmentState(ApartmentState.STA);
+            Window.Start();
+            Assert.True(Shown.WaitOne(20000));
+            Client.OnMessage += (sender, e) => Messages.Add(JObject.Parse(e.Data));
+            Client.Connect();
+        }
+
+        /// <summary>Sends a request and returns the reply to it; events pushed meanwhile stay in Events.</summary>
+        public JObject Call(string Request, string Method, ConcurrentQueue<JObject> Events = null)
+        {
+            Client.Send(Request);
+            while (Messages.TryTake(out JObject Message, 15000))
+            {
+                if ((string)Message["Method"] == Method) return Message;
+                Events?.Enqueue(Message);
+            }
+            throw new TimeoutException(Method);
+        }
+
+        public T OnWindow<T>(Func<T> Read) => (T)Form.Invoke(Read);
+
+        public void Dispose() => Client.Close();
+    }
+
+    public class PdfServiceTests : IClassFixture<PdfService>
+    {
+        private readonly PdfService Service;
+
+        public PdfServiceTests(PdfService Service)
+        {
+            this.Service = Service;
+            JObject Open = Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"" + Service.Pdf + "\"}}", "SNCAOpenPdfByPath");
+            Assert.Equal(0, (int)Open["Result"]["Code"]);
+        }
+
+        private static void Success(JObject Reply, string Message = null)
+        {
+            Assert.Equal(OperationalStateConstant.OPERATION_SUCCESSFUL, (int)Reply["Result"]["Code"]);
+            if (Message != null) Assert.Equal(Message, (string)Reply["Result"]["Message"]);
+        }
+
+        private static void Failure(JObject Reply, string Message)
+        {
+            Assert.Equal(OperationalStateConstant.OPERATION_FAILED, (int)Reply["Result"]["Code"]);
+            Assert.Equal(Message, (string)Reply["Result"]["Message"]);
+        }
+
+        [Fact]
+        public void OpenByPathAnswersThePathAndPushesTheEvent()
+        {
+            ConcurrentQueue<JObject> Events = new ConcurrentQueue<JObject>();
+            Success(Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"" + Service.Pdf + "\"}}", "SNCAOpenPdfByPath", Events), Service.Pdf);
+            Assert.Contains(Events, Event => (string)Event["Method"] == "Event_AfterOpenFile" && (string)Event["Result"]["Message"] == "打开文件完成");
+            Failure(Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"/no/such.pdf\"}}", "SNCAOpenPdfByPath"), "文件打开失败");
+        }
+
+        [Fact]
+        public void PageCountAndGoToPage()
+        {
+            Success(Service.Call("{\"Method\":\"GetPageCounts\"}", "GetPageCounts"), "3");
+            Success(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":3}}", "SetPageIndex"));
+            Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "3");
+            Failure(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":4}}", "SetPageIndex"), "未打开文件，请打开文件后操作");
+        }
+
+        [Fact]
+        public void SignByPositionThenTheSignatureCount()
+        {
+            int Before = int.Parse((string)Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount")["Result"]["Message"]);
+            ConcurrentQueue<JObject> Events = new ConcurrentQueue<JObject>();
+            Success(Service.Call("{\"Method\":\"TZSignByPos3\",\"Parameter\":{\"Pages\":\"1,2\",\"xCenter\":100,\"yCenter\":200}}", "TZSignByPos3", Events), "坐标签章成功");
+            Assert.Contains(Events, Event => (string)Event["Method"] == "Event_AfterSignPDF");
+            Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Before + 2).ToString());
+            Failure(Service.Call("{\"Method\":\"TZSignByPos3\",\"Parameter\":{\"Pages\":\"9\",\"xCenter\":1,\"yCenter\":1}}", "TZSignByPos3"), "坐标签章失败");
+            Failure(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"1\",\"Keyword\":\"ABSENT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章失败");
+        }
+
+        [Fact]
+        public void SaveAsCopiesTheFile()
+        {
+            string Copy = Path.Combine(Path.GetTempPath(), "service-test-copy.pdf");
+            File.Delete(Copy);
+            Success(Service.Call("{\"Method\":\"SaveAs\",\"Parameter\":{\"IsReplace\":1,\"FilePath\":\"" + Copy + "\"}}", "SaveAs"), "另存为文件成功");
+            Assert.Equal(File.ReadAllBytes(Service.Pdf), File.ReadAllBytes(Copy));
+            Failure(Service.Call("{\"Method\":\"SaveAs\",\"Parameter\":{\"IsReplace\":0,\"FilePath\":\"" + Copy + "\"}}", "SaveAs"), "另存为文件失败");
+        }
+
+        [Fact]
+        public void UploadSendsTheFileToTheUrl()
+        {
+            using (HttpListener Listener = new HttpListener())
+            {
+                Listener.Prefixes.Add("http://127.0.0.1:18081/upload/");
+                Listener.Start();
+                Task<byte[]> Received = Task.Run(() =>
+                {
+                    HttpListenerContext Context = Listener.GetContext();
+                    MemoryStream Body = new MemoryStream();
+                    Context.Request.InputStream.CopyTo(Body);
+                    Context.Response.Close();
+                    return Body.ToArray();
+                });
+                Success(Service.Call("{\"Method\":\"UploadCurrentFileToUrl\",\"Parameter\":{\"UrlPath\":\"http://127.0.0.1:18081/upload/\",\"ResData\":\"1\"}}", "UploadCurrentFileToUrl"), "文件上传成功");
+                Assert.True(Received.Wait(10000));
+                Assert.Equal(File.ReadAllBytes(Service.Pdf), Received.Result);
+            }
+        }
+
+        [Fact]
+        public void ShowAndHideTheWindow()
+        {
+            Success(Service.Call("{\"Method\":\"ShowPdfService\",\"Parameter\":{\"TopMost\":false}}", "ShowPdfService"), "PDF服务端展示成功");
+            Assert.Equal(FormWindowState.Normal, Service.OnWindow(() => Service.Form.WindowState));
+            Success(Service.Call("{\"Method\":\"ClosePdfService\"}", "ClosePdfService"), "PDF服务端隐藏成功");
+            Assert.Equal("False Minimized", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
+        }
+
+        [Fact]
+        public void SealInfoFromTheCADeviceIsRefused()
+        {
+            Failure(Service.Call("{\"Method\":\"GetMultiCaSealinfo\",\"Parameter\":{\"devSn\":\"SN0001\"}}", "GetMultiCaSealinfo"), "获取印章信息失败");
+        }
+
+        [Fact]
+        public void BadRequestsAreAnsweredWithAnError()
+        {
+            Failure(Service.Call("not json {", "Json数据解析错误"), "异常参数");
+            Failure(Service.Call("{\"Method\":\"NoSuchMethod\"}", "NoSuchMethod"), "异常参数");
+            Failure(Service.Call("{\"Method\":\"SaveAs\"}", "SaveAs"), "未知错误");
+            Success(Service.Call("{\"Method\":\"CloseFile\"}", "CloseFile"), "文件关闭成功");
+            Failure(Service.Call("{\"Method\":\"GetFilePath\"}", "GetFilePath"), "未打开文件，请打开文件后操作");
+            Failure(Service.Call("{\"Method\":\"GetPageCounts\"}", "GetPageCounts"), "未打开文件，请打开文件后操作");
+        }
+
+        [Fact]
+        public void ConfigIniReadsSealInfoGet()
+        {
+            string Ini = Path.GetTempFileName();
+            File.WriteAllText(Ini, "[Other]\nSealInfo_Get=0\n[Form_Config]\n SealInfo_Get = 1 \n");
+            Assert.Equal("1", new ConfigIni().ProfileReadValue("Form_Config", "SealInfo_Get", Ini));
+            File.WriteAllText(Ini, "[Form_Config]\nOther=1\n");
+            Assert.Equal("", new ConfigIni().ProfileReadValue("Form_Config", "SealInfo_Get", Ini));
+            Assert.Equal("", new ConfigIni().ProfileReadValue("Form_Config", "SealInfo_Get", Ini + ".absent"));
+        }
+    }
+}
