@@ -2,7 +2,7 @@
 # 构建全部项目并在Mono下运行全部测试，最后一行为 "N passed, N failed"
 cd "$(dirname "$0")/.."
 dotnet build Security.slnx -nologo -v q -clp:ErrorsOnly || exit 1
-cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/* bin/
+cp "$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: //')"xunit.runner.console/2.9.3/tools/net472/* bin/
 if [ -z "$DISPLAY" ]; then
     n=90; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
     export DISPLAY=:$n

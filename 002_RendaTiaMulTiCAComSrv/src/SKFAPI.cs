@@ -121,15 +121,7 @@ namespace RendaTia.MulTiCAComSrv
         /// <summary>结构体转数组</summary>
         public static Byte[] StructToBytes(Object structObj)
         {
-            Int32 size = Marshal.SizeOf(structObj);
-            Byte[] bytes = new Byte[size];
-            IntPtr structPtr = Marshal.AllocHGlobal(size);
-
-            Marshal.StructureToPtr(structObj, structPtr, false);
-            Marshal.Copy(structPtr, bytes, 0, size);
-            Marshal.FreeHGlobal(structPtr);
-
-            return bytes;
+            return ReadStampAPI.StructToBytes(structObj);
         }
 
         #endregion
