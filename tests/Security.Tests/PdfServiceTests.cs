@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -109,6 +110,18 @@ namespace Security.Tests
             Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Before + 2).ToString());
             Failure(Service.Call("{\"Method\":\"TZSignByPos3\",\"Parameter\":{\"Pages\":\"9\",\"xCenter\":1,\"yCenter\":1}}", "TZSignByPos3"), "坐标签章失败");
             Failure(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"1\",\"Keyword\":\"ABSENT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章失败");
+        }
+
+        [Fact]
+        public void SignByKeywordThenGetAndMergeTheRealSignature()
+        {
+            Success(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"2\",\"Keyword\":\"CONTRACT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章成功");
+            string Signature = (string)Service.Call("{\"Method\":\"GetRealSignature\"}", "GetRealSignature")["Result"]["Message"];
+            Assert.Contains("<Keyword>CONTRACT</Keyword>", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Signature)));
+            int Count = System.Xml.Linq.XElement.Parse((string)Service.Call("{\"Method\":\"GetRealSignatures\"}", "GetRealSignatures")["Result"]["Message"]).Elements().Count();
+            Success(Service.Call("{\"Method\":\"MergeRealSignature\",\"Parameter\":{\"PathType\":0,\"Data\":\"" + Signature + "\"}}", "MergeRealSignature"), "True");
+            Success(Service.Call("{\"Method\":\"GetFilePath\"}", "GetFilePath"), Service.Pdf);
+            Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Count + 1).ToString());
         }
 
         [Fact]
