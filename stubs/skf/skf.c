@@ -203,15 +203,21 @@ static HANDLE_DEV *copy_dev(const HANDLE_DEV *dev)
 
 /* ---- devices ---- */
 
+/* the key folders present as '\n'-separated lines */
+static void device_lines(char *lines, size_t n)
+{
+    size_t len = devices(lines, n);
+    lines[len] = 0;
+    for (size_t i = 0; i + 1 < len; i++) if (!lines[i]) lines[i] = '\n';
+}
+
 ULONG SKF_EnumDev(int bPresent, uint8_t *szNameList, ULONG *pulSize)
 {
     char list[4096];
     size_t len = devices(list, sizeof list);
     pthread_mutex_lock(&lock);
     if (!known_set) {
-        memcpy(known, list, len);
-        known[len] = 0;
-        for (size_t i = 0; i + 1 < len; i++) if (!known[i]) known[i] = '\n';
+        device_lines(known, sizeof known);
         known_set = 1;
     }
     pthread_mutex_unlock(&lock);
@@ -229,26 +235,20 @@ static int contains(const char *names, const char *name)
 /* blocks until a key folder appears (event 1) or goes (event 2) */
 ULONG SKF_WaitForDevEvent(char *szDevName, ULONG *pulDevNameLen, ULONG *pulEvent)
 {
-    char list[4096], now[4096];
+    char list[4096], now[4096], copy[4096], *save;
     if (!known_set) { ULONG size; SKF_EnumDev(1, (uint8_t *)list, &size); }
     for (;;) {
-        size_t len = devices(list, sizeof list);
-        memcpy(now, list, len);
-        now[len] = 0;
-        for (size_t i = 0; i + 1 < len; i++) if (!now[i]) now[i] = '\n';
+        device_lines(now, sizeof now);
         pthread_mutex_lock(&lock);
         if (cancelled) { cancelled = 0; pthread_mutex_unlock(&lock); return SAR_FAIL; }
-        const char *name = NULL; ULONG event = 0;
-        for (char *p = list; p < list + len; p += strlen(p) + 1)
-            if (!contains(known, p)) { name = p; event = 1; break; }
-        if (!name) {
-            char copy[4096];
-            strcpy(copy, known);
-            for (char *p = strtok(copy, "\n"); p; p = strtok(NULL, "\n"))
-                if (!contains(now, p)) { name = strcpy(szDevName, p); event = 2; break; }
-        }
-        if (name) {
-            if (name != szDevName) strcpy(szDevName, name);
+        ULONG event = 0;
+        strcpy(copy, now);
+        for (char *p = strtok_r(copy, "\n", &save); p && !event; p = strtok_r(NULL, "\n", &save))
+            if (!contains(known, p)) { strcpy(szDevName, p); event = 1; }
+        strcpy(copy, known);
+        for (char *p = strtok_r(copy, "\n", &save); p && !event; p = strtok_r(NULL, "\n", &save))
+            if (!contains(now, p)) { strcpy(szDevName, p); event = 2; }
+        if (event) {
             *pulDevNameLen = strlen(szDevName) + 1;
             *pulEvent = event;
             strcpy(known, now);
