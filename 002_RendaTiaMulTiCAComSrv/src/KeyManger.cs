@@ -46,56 +46,64 @@ namespace RendaTia.MulTiCAComSrv
                     continue;
                 }
                 Logger.Log("已加载钥匙类型：" + Key.GetKeyType());
-                Refresh(Key);
+                foreach (string KeyName in Key.GetKeyNameList()) Insert(Key, KeyName);
                 new Thread(() => WatchKeys(Key)) { IsBackground = true }.Start();
                 AppDomain.CurrentDomain.ProcessExit += (sender, e) => Key.CancelWaitForDevEvent();
             }
         }
 
         /// <summary>
-        /// 监听一种钥匙的插拔
+        /// 监听一种钥匙的插拔，按事件中的设备名称加入或移除钥匙
         /// </summary>
         private void WatchKeys(IKey Key)
         {
             while (true)
             {
+                WaitForDevEventArg Event = Key.WaitForDevEvent();
                 // 监听失败时返回空名称，稍候再试，避免空转
-                if (String.IsNullOrEmpty(Key.WaitForDevEvent().KeyName))
+                if (String.IsNullOrEmpty(Event.KeyName))
                 {
                     Thread.Sleep(1000);
                     continue;
                 }
-                Refresh(Key);
+                if (Event.IsInsert) Insert(Key, Event.KeyName);
+                else Remove(Key, Event.KeyName);
             }
         }
 
         /// <summary>
-        /// 重新读取一种钥匙，对新增和移除的Index触发事件
+        /// 打开设备并读取钥匙信息，加入尚未持有的钥匙并触发插入事件
         /// </summary>
-        private void Refresh(IKey Key)
+        private void Insert(IKey Key, string KeyName)
         {
-            Dictionary<string, KeyItem> Found = new Dictionary<string, KeyItem>();
-            foreach (string KeyName in Key.GetKeyNameList())
-            {
-                SKF_HANDLE Handle = Key.Open(KeyName);
-                if (Handle.Empty) continue;
-                SKF_DEVINFO? DevInfo = Key.GetDevInfo(Handle);
-                byte[] SignCert = Key.GetCertificate(Handle, true);
-                byte[] EncCert = Key.GetCertificate(Handle, false);
-                Key.Close(Handle);
-                if (DevInfo == null || SignCert == null || EncCert == null) continue;
-                Found[DevInfo.Value.SerialNumber] = new KeyItem { Key = Key, KeyName = KeyName, Info = new KeyInfo(DevInfo.Value.Manufacturer, DevInfo.Value.SerialNumber, SignCert, EncCert) };
-            }
-            List<string> Removed, Inserted;
+            SKF_HANDLE Handle = Key.Open(KeyName);
+            if (Handle.Empty) return;
+            SKF_DEVINFO? DevInfo = Key.GetDevInfo(Handle);
+            byte[] SignCert = Key.GetCertificate(Handle, true);
+            byte[] EncCert = Key.GetCertificate(Handle, false);
+            Key.Close(Handle);
+            if (DevInfo == null || SignCert == null || EncCert == null) return;
+            string Index = DevInfo.Value.SerialNumber;
             lock (LockObj)
             {
-                Removed = KeyList.Where(Item => Item.Value.Key == Key && !Found.ContainsKey(Item.Key)).Select(Item => Item.Key).ToList();
-                Inserted = Found.Keys.Where(Index => !KeyList.ContainsKey(Index)).ToList();
+                if (KeyList.ContainsKey(Index)) return;
+                KeyList[Index] = new KeyItem { Key = Key, KeyName = KeyName, Info = new KeyInfo(DevInfo.Value.Manufacturer, Index, SignCert, EncCert) };
+            }
+            InsertKey?.Invoke(Index);
+        }
+
+        /// <summary>
+        /// 移除以该设备名称持有的钥匙并触发移除事件
+        /// </summary>
+        private void Remove(IKey Key, string KeyName)
+        {
+            List<string> Removed;
+            lock (LockObj)
+            {
+                Removed = KeyList.Where(Item => Item.Value.Key == Key && Item.Value.KeyName == KeyName).Select(Item => Item.Key).ToList();
                 foreach (string Index in Removed) KeyList.Remove(Index);
-                foreach (string Index in Inserted) KeyList[Index] = Found[Index];
             }
             foreach (string Index in Removed) RemoveKey?.Invoke(Index);
-            foreach (string Index in Inserted) InsertKey?.Invoke(Index);
         }
 
         /// <summary>
@@ -122,6 +130,10 @@ namespace RendaTia.MulTiCAComSrv
             }
         }
 
+        /// <summary>
+        /// 获取已插入钥匙的序列号列表
+        /// </summary>
+        /// <returns>序列号列表</returns>
         public string[] GetKeyIndexList()
         {
             lock (LockObj)
@@ -130,6 +142,11 @@ namespace RendaTia.MulTiCAComSrv
             }
         }
 
+        /// <summary>
+        /// 获取钥匙信息
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <returns>钥匙信息(未知的序列号返回null)</returns>
         public KeyInfo? GetKeyInfo(string Index)
         {
             lock (LockObj)
@@ -139,6 +156,14 @@ namespace RendaTia.MulTiCAComSrv
             }
         }
 
+        /// <summary>
+        /// 更新密钥PIN码
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="OldUserPIN">原密钥PIN码</param>
+        /// <param name="NewUserPIN">新密钥PIN码</param>
+        /// <param name="RetryCount">重试次数</param>
+        /// <returns>处理结果(成功返回true 错误返回false)</returns>
         public bool ChangeUserPIN(string Index, string OldUserPIN, string NewUserPIN, out int RetryCount)
         {
             int Count = 0;
@@ -147,6 +172,13 @@ namespace RendaTia.MulTiCAComSrv
             return Result;
         }
 
+        /// <summary>
+        /// 校验密钥PIN码
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="RetryCount">重试次数</param>
+        /// <returns>校验结果(正确返回true 错误返回false)</returns>
         public bool VerifyUserPIN(string Index, string UserPIN, out int RetryCount)
         {
             int Count = 0;
@@ -155,26 +187,63 @@ namespace RendaTia.MulTiCAComSrv
             return Result;
         }
 
+        /// <summary>
+        /// 签名
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="SignMsg">被签名的数据</param>
+        /// <returns>签名值(BASE64编码,失败返回空)</returns>
         public string Signature(string Index, string UserPIN, string SignMsg)
         {
             return Run(Index, UserPIN, "", (Item, Handle) => Item.Key.Signature(Handle, SignMsg));
         }
 
+        /// <summary>
+        /// 验签
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="SignMsg">被签名的数据</param>
+        /// <param name="SignVal">签名值</param>
+        /// <returns>验签结果(通过返回true 失败返回false)</returns>
         public bool Verify(string Index, string SignMsg, string SignVal)
         {
             return Run(Index, null, false, (Item, Handle) => Item.Key.Verify(Handle, SignMsg, SignVal));
         }
 
+        /// <summary>
+        /// 文件签名
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="SignFilePath">被签名的文件路径</param>
+        /// <returns>签名值(BASE64编码,失败返回空)</returns>
         public string SignatureFile(string Index, string UserPIN, string SignFilePath)
         {
             return Run(Index, UserPIN, "", (Item, Handle) => Item.Key.SignatureFile(Handle, SignFilePath));
         }
 
+        /// <summary>
+        /// 文件验签
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="SignFilePath">被签名的文件路径</param>
+        /// <param name="SignVal">签名值</param>
+        /// <returns>验签结果(通过返回true 失败返回false)</returns>
         public bool VerifyFile(string Index, string SignFilePath, string SignVal)
         {
             return Run(Index, null, false, (Item, Handle) => Item.Key.VerifyFile(Handle, SignFilePath, SignVal));
         }
 
+        /// <summary>
+        /// 字符串加密
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="Plaintext">明文数据</param>
+        /// <param name="Ciphertext">密文数据</param>
+        /// <param name="Cipher">对称密钥密文</param>
+        /// <returns>处理结果(成功返回true 失败返回false)</returns>
         public bool Encrypt(string Index, string UserPIN, string Plaintext, out string Ciphertext, out string Cipher)
         {
             string Text = "", Envelope = "";
@@ -184,6 +253,15 @@ namespace RendaTia.MulTiCAComSrv
             return Result;
         }
 
+        /// <summary>
+        /// 字符串解密
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="Ciphertext">密文数据</param>
+        /// <param name="Cipher">对称密钥密文</param>
+        /// <param name="Plaintext">明文数据</param>
+        /// <returns>处理结果(成功返回true 失败返回false)</returns>
         public bool Decrypt(string Index, string UserPIN, string Ciphertext, string Cipher, out string Plaintext)
         {
             string Text = "";
@@ -192,6 +270,15 @@ namespace RendaTia.MulTiCAComSrv
             return Result;
         }
 
+        /// <summary>
+        /// 文件加密
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="PlainFilePath">明文文件路径</param>
+        /// <param name="CipherFilePath">密文文件路径</param>
+        /// <param name="Cipher">对称密钥密文</param>
+        /// <returns>处理结果(成功返回true 失败返回false)</returns>
         public bool EncryptFile(string Index, string UserPIN, string PlainFilePath, string CipherFilePath, out string Cipher)
         {
             string Envelope = "";
@@ -200,11 +287,25 @@ namespace RendaTia.MulTiCAComSrv
             return Result;
         }
 
+        /// <summary>
+        /// 文件解密
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <param name="UserPIN">密钥PIN码</param>
+        /// <param name="PlainFilePath">明文文件路径</param>
+        /// <param name="CipherFilePath">密文文件路径</param>
+        /// <param name="Cipher">对称密钥密文</param>
+        /// <returns>处理结果(成功返回true 失败返回false)</returns>
         public bool DecryptFile(string Index, string UserPIN, string PlainFilePath, string CipherFilePath, string Cipher)
         {
             return Run(Index, UserPIN, false, (Item, Handle) => Item.Key.DecryptFile(Handle, PlainFilePath, CipherFilePath, Cipher));
         }
 
+        /// <summary>
+        /// 读取印章
+        /// </summary>
+        /// <param name="Index">钥匙序列号</param>
+        /// <returns>印章信息(失败返回空)</returns>
         public string GetSeal(string Index)
         {
             return Run(Index, null, "", (Item, Handle) => Item.Key.ReadStamp(Handle, new CertInfo(Item.Info.SignCert).Issuer.CN));

@@ -6,7 +6,9 @@
  * It holds serial, pin, retry, sign.key/sign.crt and enc.key/enc.crt (SM2,
  * made by stubs/makekey.sh), files/ and seals/N.info (name, owner, type,
  * width, height lines) with seals/N.pic. One application "APP" and one
- * container "CON". SM2, SM3 and SM4 come from OpenSSL's libcrypto. */
+ * container "CON". SM2, SM3 and SM4 come from OpenSSL's libcrypto.
+ * SKF_WaitForDevEvent reports the device name's length as each key class
+ * reads it: HaiKey (HK*) counts no NUL, LongMai (LMGM3000) two, the others one. */
 #define _GNU_SOURCE
 #include <dirent.h>
 #include <dlfcn.h>
@@ -57,7 +59,7 @@ typedef struct { EVP_MD_CTX *md; EVP_CIPHER_CTX *cipher; uint8_t key[16]; } HAND
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static char known[4096];      /* device names seen by WaitForDevEvent, '\n'-separated */
-static int known_set = 0, cancelled = 0;
+static int cancelled = 0;
 
 static const char *type_name(void)
 {
@@ -215,13 +217,19 @@ ULONG SKF_EnumDev(int bPresent, uint8_t *szNameList, ULONG *pulSize)
 {
     char list[4096];
     size_t len = devices(list, sizeof list);
-    pthread_mutex_lock(&lock);
-    if (!known_set) {
-        device_lines(known, sizeof known);
-        known_set = 1;
-    }
-    pthread_mutex_unlock(&lock);
     return put_list(list, len, szNameList, pulSize);
+}
+
+/* the key folders present when the library loads are not reported as events */
+__attribute__((constructor)) static void load(void)
+{
+    device_lines(known, sizeof known);
+}
+
+/* the NULs that follow the device name in the length WaitForDevEvent reports */
+static ULONG name_nuls(void)
+{
+    return strncmp(type_name(), "HK", 2) == 0 ? 0 : strcmp(type_name(), "LMGM3000") == 0 ? 2 : 1;
 }
 
 static int contains(const char *names, const char *name)
@@ -232,11 +240,21 @@ static int contains(const char *names, const char *name)
     return 0;
 }
 
+/* known with the name added, or without it */
+static void set_known(const char *name, int add)
+{
+    char copy[4096], *save;
+    strcpy(copy, known);
+    known[0] = 0;
+    for (char *p = strtok_r(copy, "\n", &save); p; p = strtok_r(NULL, "\n", &save))
+        if (strcmp(p, name)) sprintf(known + strlen(known), "%s%s", known[0] ? "\n" : "", p);
+    if (add) sprintf(known + strlen(known), "%s%s", known[0] ? "\n" : "", name);
+}
+
 /* blocks until a key folder appears (event 1) or goes (event 2) */
 ULONG SKF_WaitForDevEvent(char *szDevName, ULONG *pulDevNameLen, ULONG *pulEvent)
 {
-    char list[4096], now[4096], copy[4096], *save;
-    if (!known_set) { ULONG size; SKF_EnumDev(1, (uint8_t *)list, &size); }
+    char now[4096], copy[4096], *save;
     for (;;) {
         device_lines(now, sizeof now);
         pthread_mutex_lock(&lock);
@@ -249,9 +267,11 @@ ULONG SKF_WaitForDevEvent(char *szDevName, ULONG *pulDevNameLen, ULONG *pulEvent
         for (char *p = strtok_r(copy, "\n", &save); p && !event; p = strtok_r(NULL, "\n", &save))
             if (!contains(now, p)) { strcpy(szDevName, p); event = 2; }
         if (event) {
-            *pulDevNameLen = strlen(szDevName) + 1;
+            size_t len = strlen(szDevName);
+            szDevName[len + 1] = 0;
+            *pulDevNameLen = len + name_nuls();
             *pulEvent = event;
-            strcpy(known, now);
+            set_known(szDevName, event == 1);
             pthread_mutex_unlock(&lock);
             return SAR_OK;
         }

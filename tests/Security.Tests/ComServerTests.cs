@@ -35,22 +35,25 @@ namespace Security.Tests
             Assert.Equal(KeyFolders.Cert("HK20045", "KEYB", "enc.crt"), Info.EncryptionCertificate.ToString());
         }
 
-        [Fact]
-        public void InsertAndRemoveEvents()
+        [Theory]
+        [InlineData("eSecuKeyK2", "ESSN0003")]
+        [InlineData("LMGM3000", "LMSN0004")]
+        public void AKeyMadeWhileRunningComesAndGoesByItsEvents(string Type, string Serial)
         {
             BlockingCollection<string> Inserted = new BlockingCollection<string>(), Removed = new BlockingCollection<string>();
             CA.InsertEvent += Inserted.Add;
             CA.RemoveEvent += Removed.Add;
             try
             {
-                KeyFolders.Make("FT3000GM", "KEYC", "FTSN0003", "王五");
+                KeyFolders.Make(Type, "KEYC", Serial, "王五");
                 Assert.True(Inserted.TryTake(out string Index, 10000));
-                Assert.Equal("FTSN0003", Index);
-                Assert.Contains("FTSN0003", CA.GetInsertKeyIndexs());
-                Directory.Delete(KeyFolders.Folder("FT3000GM", "KEYC"), true);
+                Assert.Equal(Serial, Index);
+                Assert.Contains(Serial, CA.GetInsertKeyIndexs());
+                Assert.True(CA.Verify(Serial, "合同正文", CA.Signature(Serial, PIN, "合同正文")));
+                Directory.Delete(KeyFolders.Folder(Type, "KEYC"), true);
                 Assert.True(Removed.TryTake(out Index, 10000));
-                Assert.Equal("FTSN0003", Index);
-                Assert.DoesNotContain("FTSN0003", CA.GetInsertKeyIndexs());
+                Assert.Equal(Serial, Index);
+                Assert.DoesNotContain(Serial, CA.GetInsertKeyIndexs());
             }
             finally
             {
