@@ -1,18 +1,19 @@
-// Stand-in for the vendor's PDF viewer and signing ActiveX control (AxPDFVIEWLib), a
-// renderer that cannot be had here: a plain control with the members Form1 and
-// WebsocketHandler use. It renders nothing; it keeps the open file, its page count read
-// from the PDF, the current page and the signatures made on each file, copies the file
-// on save, posts it on upload, and raises AfterOpenFile and AfterSignPDF.
+// 替身：厂商的PDF阅读与签章ActiveX控件(AxPDFVIEWLib)，是渲染器，此处无法获得。
+// 只有Form1和WebsocketHandler调用的成员，不渲染页面；以PdfPig读取PDF的页数、每页文字和书签，
+// 记录当前页、搜索命中页和每个文件上的签章，保存时复制文件，上传时POST文件，
+// 并触发AfterOpenFile和AfterSignPDF事件。
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Outline;
 
 namespace AxPDFVIEWLib
 {
@@ -21,7 +22,6 @@ namespace AxPDFVIEWLib
     public class _DPDFViewEvents_ToolBarButtonedEvent
     {
         public int buttonID;
-        public _DPDFViewEvents_ToolBarButtonedEvent(int buttonID) { this.buttonID = buttonID; }
     }
 
     public class AxPDFView : Control, ISupportInitialize
@@ -29,10 +29,13 @@ namespace AxPDFVIEWLib
         private static readonly Dictionary<string, List<XElement>> Signatures = new Dictionary<string, List<XElement>>();
         private readonly Dictionary<int, bool> ToolBarButtons = new Dictionary<int, bool>();
         private string FilePath = "";
-        private string Content = "";
-        private int PageCount, CurrentPage, SearchIndex = -1, TSAMode, Outline, CaType, SkfInterfaceType, SealInterfaceType;
+        private List<string> Texts = new List<string>();
+        private List<DocumentBookmarkNode> Marks = new List<DocumentBookmarkNode>();
+        private int CurrentPage, TSAMode, TSAPort, Outline, CaType, SkfInterfaceType, SealInterfaceType;
         private List<int> SearchHits = new List<int>();
-        private string RCPath = "";
+        private string RCPath = "", TSAUrl = "";
+
+        private int PageCount => Texts.Count;
 
         public AxHost.State OcxState { get; set; }
 
@@ -48,7 +51,7 @@ namespace AxPDFVIEWLib
         public void BeginInit() { }
         public void EndInit() { }
 
-        /// <summary>Runs on the window's thread when the call comes from another one.</summary>
+        /// <summary>从其他线程调用时在窗口线程上执行</summary>
         private T OnWindow<T>(Func<T> Call) => InvokeRequired ? (T)Invoke(Call) : Call();
 
         private void Raise(EventHandler Handler) => OnWindow(() => { Handler?.Invoke(this, EventArgs.Empty); return 0; });
@@ -77,13 +80,28 @@ namespace AxPDFVIEWLib
             });
         }
 
+        /// <summary>以PdfPig读取每页文字和书签；PdfPig无法打开的文件返回-1</summary>
         public int SNCAOpenPdfByPath(string path, int type)
         {
-            if (!File.Exists(path)) return -1;
+            List<string> PageTexts;
+            List<DocumentBookmarkNode> BookMarks;
+            try
+            {
+                using (PdfDocument Document = PdfDocument.Open(path))
+                {
+                    PageTexts = Document.GetPages().Select(Page => Page.Text).ToList();
+                    BookMarks = Document.TryGetBookmarks(out Bookmarks List) ? List.GetNodes().OfType<DocumentBookmarkNode>().ToList() : new List<DocumentBookmarkNode>();
+                }
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
             FilePath = Path.GetFullPath(path);
-            Content = Encoding.GetEncoding("ISO-8859-1").GetString(File.ReadAllBytes(FilePath));
-            PageCount = Regex.Matches(Content, @"/Type\s*/Page(?![a-zA-Z])").Count;
+            Texts = PageTexts;
+            Marks = BookMarks;
             CurrentPage = PageCount > 0 ? 1 : 0;
+            SearchHits = new List<int>();
             Raise(AfterOpenFile);
             return 0;
         }
@@ -93,14 +111,17 @@ namespace AxPDFVIEWLib
         public int CloseFile()
         {
             if (FilePath == "") return -1;
-            FilePath = Content = "";
-            PageCount = CurrentPage = 0;
+            FilePath = "";
+            Texts = new List<string>();
+            Marks = new List<DocumentBookmarkNode>();
+            CurrentPage = 0;
+            SearchHits = new List<int>();
             return 0;
         }
 
         public int PrintFile() => FilePath == "" ? -1 : 0;
 
-        /// <summary>Copies the open file and its signatures to Path; 1 on success.</summary>
+        /// <summary>把打开的文件及其签章复制到Path；成功返回1</summary>
         private int CopyTo(string Path, bool Replace)
         {
             if (FilePath == "" || (!Replace && File.Exists(Path))) return 0;
@@ -116,16 +137,27 @@ namespace AxPDFVIEWLib
 
         public int Stamp(int type) => FilePath == "" ? -1 : Sign(CurrentPage, 0, 0, "") == 0 ? 1 : -1;
 
+        /// <summary>签章：记录页、位置、关键字和签章设置，签名值为文件内容连同页、位置、关键字的SHA-256</summary>
         private int Sign(int Page, int X, int Y, string Keyword)
         {
             if (Page < 1 || Page > PageCount) return -1;
+            byte[] Hash;
+            using (SHA256 Sha = SHA256.Create())
+            {
+                Hash = Sha.ComputeHash(File.ReadAllBytes(FilePath).Concat(Encoding.UTF8.GetBytes(Page + "," + X + "," + Y + "," + Keyword)).ToArray());
+            }
             Signed.Add(new XElement("Signed", new XElement("Page", Page), new XElement("X", X), new XElement("Y", Y), new XElement("Keyword", Keyword),
-                new XElement("SignValueb64", Convert.ToBase64String(Guid.NewGuid().ToByteArray()))));
+                new XElement("CaType", CaType), new XElement("SkfInterfaceType", SkfInterfaceType), new XElement("SealInterfaceType", SealInterfaceType),
+                new XElement("TSAMode", TSAMode), new XElement("TSAUrl", TSAUrl), new XElement("TSAPort", TSAPort),
+                new XElement("SignValueb64", Convert.ToBase64String(Hash))));
             Raise(AfterSignPDF);
             return 0;
         }
 
-        /// <summary>Pages: "1", "1,3" or "2-4".</summary>
+        /// <summary>签章的位置：页、坐标和关键字</summary>
+        private static string Place(XElement Signature) => string.Join(",", new[] { "Page", "X", "Y", "Keyword" }.Select(Name => (string)Signature.Element(Name)));
+
+        /// <summary>页码："1"、"1,3"或"2-4"</summary>
         private IEnumerable<int> ParsePages(string Pages)
         {
             foreach (string Part in Pages.Split(','))
@@ -147,12 +179,14 @@ namespace AxPDFVIEWLib
             return 0;
         }
 
+        /// <summary>在pages中(都不在范围内时为当前页)文字含关键字的每一页签章；至少签了一页才返回0</summary>
         public int TZSignByKeyword3(string keywords, string pages, string indexes)
         {
-            if (FilePath == "" || keywords == "" || Content.IndexOf(keywords, StringComparison.Ordinal) < 0) return -1;
-            List<int> Pages = ParsePages(pages).Where(Page => Page >= 1 && Page <= PageCount).DefaultIfEmpty(CurrentPage).ToList();
+            if (FilePath == "" || keywords == "") return -1;
+            List<int> Pages = ParsePages(pages).Where(Page => Page >= 1 && Page <= PageCount).DefaultIfEmpty(CurrentPage)
+                .Where(Page => Page >= 1 && Texts[Page - 1].Contains(keywords)).ToList();
             foreach (int Page in Pages) Sign(Page, 0, 0, keywords);
-            return 0;
+            return Pages.Count > 0 ? 0 : -1;
         }
 
         public string GetRealSignature(string param) => FilePath == "" || Signed.Count == 0 ? "" : new XElement("SignedList", Signed.Last()).ToString(SaveOptions.DisableFormatting);
@@ -163,7 +197,7 @@ namespace AxPDFVIEWLib
 
         public int TZGetUserSignCount(string certcode) => FilePath == "" ? -1 : Signed.Count;
 
-        /// <summary>Adds the signatures of a SignedList document to the file.</summary>
+        /// <summary>把SignedList中的签章合并到文件：替换页、位置、关键字相同的签章，没有相同的才加入</summary>
         public bool MergeRealSignature(string filename, string signdata)
         {
             if (!File.Exists(filename)) return false;
@@ -173,7 +207,13 @@ namespace AxPDFVIEWLib
                 if (Merged.Count == 0) return false;
                 string Target = Path.GetFullPath(filename);
                 if (!Signatures.ContainsKey(Target)) Signatures[Target] = new List<XElement>();
-                Signatures[Target].AddRange(Merged);
+                List<XElement> List = Signatures[Target];
+                foreach (XElement Signature in Merged)
+                {
+                    int At = List.FindIndex(Old => Place(Old) == Place(Signature));
+                    if (At >= 0) List[At] = Signature;
+                    else List.Add(Signature);
+                }
                 return true;
             }
             catch (System.Xml.XmlException)
@@ -191,9 +231,16 @@ namespace AxPDFVIEWLib
             if (index >= 1 && index <= PageCount) CurrentPage = index;
         }
 
-        public int GoToBookMarkByBookMarkName(string bookmarkname) => FilePath != "" && Content.Contains("/Title (" + bookmarkname + ")") ? 0 : -1;
+        /// <summary>转到该标题书签所在的页；文档中没有该书签返回-1</summary>
+        public int GoToBookMarkByBookMarkName(string bookmarkname)
+        {
+            DocumentBookmarkNode Mark = Marks.FirstOrDefault(Node => Node.Title == bookmarkname);
+            if (Mark == null) return -1;
+            TZGoToPage(Mark.PageNumber);
+            return 0;
+        }
 
-        /// <summary>Posts the open file to the URL, with ResData as a query value; 0 on success.</summary>
+        /// <summary>把打开的文件POST到url，ResData作为查询参数；成功返回0</summary>
         public int UpLoadToUrl(string url, string res)
         {
             if (FilePath == "") return -1;
@@ -218,20 +265,23 @@ namespace AxPDFVIEWLib
         {
             if (mode < 0) return -1;
             TSAMode = mode;
+            TSAUrl = strUrl;
+            TSAPort = port;
             return mode;
         }
 
+        /// <summary>命中页为文字含strkey的页(cases为1时区分大小写)</summary>
         public void SearchStr(string strkey, int cases, int mode)
         {
-            SearchHits = new List<int>();
             StringComparison Comparison = cases == 1 ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            for (int At = strkey == "" ? -1 : Content.IndexOf(strkey, Comparison); At >= 0; At = Content.IndexOf(strkey, At + 1, Comparison)) SearchHits.Add(At);
-            SearchIndex = SearchHits.Count > 0 ? 0 : -1;
+            SearchHits = Enumerable.Range(1, PageCount).Where(Page => strkey != "" && Texts[Page - 1].IndexOf(strkey, Comparison) >= 0).ToList();
         }
 
-        public int SearchNext() => SearchHits.Count == 0 ? -1 : (SearchIndex = (SearchIndex + 1) % SearchHits.Count);
+        /// <summary>转到当前页之后的命中页(没有则回到第一个)；无命中返回-1</summary>
+        public int SearchNext() => SearchHits.Count == 0 ? -1 : (CurrentPage = SearchHits.Where(Page => Page > CurrentPage).DefaultIfEmpty(SearchHits.First()).First());
 
-        public int SearchPrev() => SearchHits.Count == 0 ? -1 : (SearchIndex = (SearchIndex + SearchHits.Count - 1) % SearchHits.Count);
+        /// <summary>转到当前页之前的命中页(没有则回到最后一个)；无命中返回-1</summary>
+        public int SearchPrev() => SearchHits.Count == 0 ? -1 : (CurrentPage = SearchHits.Where(Page => Page < CurrentPage).DefaultIfEmpty(SearchHits.Last()).Last());
 
         public void ShowOutline(int bshow) { Outline = bshow; }
     }

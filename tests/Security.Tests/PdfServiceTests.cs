@@ -9,6 +9,12 @@ using System.Windows.Forms;
 using MultiPdfWebsocket;
 using MultiPdfWebsocket.Common;
 using Newtonsoft.Json.Linq;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Outline;
+using UglyToad.PdfPig.Outline.Destinations;
+using UglyToad.PdfPig.Writer;
 using WebSocketSharp;
 using Xunit;
 
@@ -26,8 +32,12 @@ namespace Security.Tests
 
         public PdfService()
         {
-            File.WriteAllText(Pdf, "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 >> endobj\n"
-                + "3 0 obj << /Type /Page >> endobj\n4 0 obj << /Type /Page >> endobj\n5 0 obj << /Type /Page >> endobj\n% 甲方签字 CONTRACT\n%%EOF\n");
+            // 三页，关键字CONTRACT只在第2页，书签Terms指向第2页
+            PdfDocumentBuilder Builder = new PdfDocumentBuilder();
+            PdfDocumentBuilder.AddedFont Font = Builder.AddStandard14Font(Standard14Font.Helvetica);
+            foreach (string Text in new[] { "Introduction", "Terms of the CONTRACT", "Signatures" }) Builder.AddPage(PageSize.A4).AddText(Text, 12, new PdfPoint(50, 700), Font);
+            Builder.Bookmarks = new Bookmarks(new[] { new DocumentBookmarkNode("Terms", 0, new ExplicitDestination(2, ExplicitDestinationType.XyzCoordinates, ExplicitDestinationCoordinates.Empty), new BookmarkNode[0]) });
+            File.WriteAllBytes(Pdf, Builder.Build());
             ManualResetEvent Shown = new ManualResetEvent(false);
             Thread Window = new Thread(() =>
             {
@@ -88,16 +98,24 @@ namespace Security.Tests
             ConcurrentQueue<JObject> Events = new ConcurrentQueue<JObject>();
             Success(Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"" + Service.Pdf + "\"}}", "SNCAOpenPdfByPath", Events), Service.Pdf);
             Assert.Contains(Events, Event => (string)Event["Method"] == "Event_AfterOpenFile" && (string)Event["Result"]["Message"] == "打开文件完成");
-            Failure(Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"/no/such.pdf\"}}", "SNCAOpenPdfByPath"), "文件打开失败");
+            string Text = Path.GetTempFileName();
+            File.WriteAllText(Text, "not a PDF");
+            Failure(Service.Call("{\"Method\":\"SNCAOpenPdfByPath\",\"Parameter\":{\"Type\":0,\"Path\":\"" + Text + "\"}}", "SNCAOpenPdfByPath"), "文件打开失败");
         }
 
         [Fact]
-        public void PageCountAndGoToPage()
+        public void PageCountGoToPageBookmarkAndSearch()
         {
             Success(Service.Call("{\"Method\":\"GetPageCounts\"}", "GetPageCounts"), "3");
             Success(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":3}}", "SetPageIndex"));
             Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "3");
             Failure(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":4}}", "SetPageIndex"), "未打开文件，请打开文件后操作");
+            Success(Service.Call("{\"Method\":\"GoToBookMarkByBookMarkName\",\"Parameter\":{\"BookMarkName\":\"Terms\"}}", "GoToBookMarkByBookMarkName"), "书签跳转成功");
+            Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "2");
+            Failure(Service.Call("{\"Method\":\"GoToBookMarkByBookMarkName\",\"Parameter\":{\"BookMarkName\":\"Absent\"}}", "GoToBookMarkByBookMarkName"), "未打开文件，请打开文件后操作");
+            Success(Service.Call("{\"Method\":\"SearchStr\",\"Parameter\":{\"SearchKey\":\"signatures\"}}", "SearchStr"));
+            Success(Service.Call("{\"Method\":\"SearchNext\"}", "SearchNext"));
+            Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "3");
         }
 
         [Fact]
@@ -109,19 +127,30 @@ namespace Security.Tests
             Assert.Contains(Events, Event => (string)Event["Method"] == "Event_AfterSignPDF");
             Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Before + 2).ToString());
             Failure(Service.Call("{\"Method\":\"TZSignByPos3\",\"Parameter\":{\"Pages\":\"9\",\"xCenter\":1,\"yCenter\":1}}", "TZSignByPos3"), "坐标签章失败");
-            Failure(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"1\",\"Keyword\":\"ABSENT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章失败");
         }
 
         [Fact]
-        public void SignByKeywordThenGetAndMergeTheRealSignature()
+        public void SignByKeywordSignsOnlyThePageThatHoldsIt()
         {
-            Success(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"2\",\"Keyword\":\"CONTRACT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章成功");
-            string Signature = (string)Service.Call("{\"Method\":\"GetRealSignature\"}", "GetRealSignature")["Result"]["Message"];
-            Assert.Contains("<Keyword>CONTRACT</Keyword>", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Signature)));
-            int Count = System.Xml.Linq.XElement.Parse((string)Service.Call("{\"Method\":\"GetRealSignatures\"}", "GetRealSignatures")["Result"]["Message"]).Elements().Count();
-            Success(Service.Call("{\"Method\":\"MergeRealSignature\",\"Parameter\":{\"PathType\":0,\"Data\":\"" + Signature + "\"}}", "MergeRealSignature"), "True");
+            int Before = int.Parse((string)Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount")["Result"]["Message"]);
+            Success(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"1-3\",\"Keyword\":\"CONTRACT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章成功");
+            Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Before + 1).ToString());
+            string Signature = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)Service.Call("{\"Method\":\"GetRealSignature\"}", "GetRealSignature")["Result"]["Message"]));
+            Assert.Contains("<Page>2</Page>", Signature);
+            Assert.Contains("<Keyword>CONTRACT</Keyword>", Signature);
+            Failure(Service.Call("{\"Method\":\"TZSignByKeyword3\",\"Parameter\":{\"Pages\":\"1-3\",\"Keyword\":\"ABSENT\",\"Indexes\":\"\"}}", "TZSignByKeyword3"), "关键字签章失败");
+        }
+
+        [Fact]
+        public void MergingTheRealSignaturesBackKeepsTheCount()
+        {
+            Success(Service.Call("{\"Method\":\"TZSignByPos3\",\"Parameter\":{\"Pages\":\"3\",\"xCenter\":10,\"yCenter\":20}}", "TZSignByPos3"));
+            string Signatures = (string)Service.Call("{\"Method\":\"GetRealSignatures\"}", "GetRealSignatures")["Result"]["Message"];
+            int Count = System.Xml.Linq.XElement.Parse(Signatures).Elements().Count();
+            string Data = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(Signatures));
+            Success(Service.Call("{\"Method\":\"MergeRealSignature\",\"Parameter\":{\"PathType\":0,\"Data\":\"" + Data + "\"}}", "MergeRealSignature"), "True");
             Success(Service.Call("{\"Method\":\"GetFilePath\"}", "GetFilePath"), Service.Pdf);
-            Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), (Count + 1).ToString());
+            Success(Service.Call("{\"Method\":\"GetCurrentSignatureCount\"}", "GetCurrentSignatureCount"), Count.ToString());
         }
 
         [Fact]
@@ -158,10 +187,13 @@ namespace Security.Tests
         [Fact]
         public void ShowAndHideTheWindow()
         {
-            Success(Service.Call("{\"Method\":\"ShowPdfService\",\"Parameter\":{\"TopMost\":false}}", "ShowPdfService"), "PDF服务端展示成功");
-            Assert.Equal(FormWindowState.Normal, Service.OnWindow(() => Service.Form.WindowState));
-            Success(Service.Call("{\"Method\":\"ClosePdfService\"}", "ClosePdfService"), "PDF服务端隐藏成功");
-            Assert.Equal("False Minimized", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
+            foreach (string Parameter in new[] { "\"TopMost\":false,\"posX\":10,\"posY\":10,\"width\":800,\"height\":600", "\"TopMost\":false" })
+            {
+                Success(Service.Call("{\"Method\":\"ShowPdfService\",\"Parameter\":{" + Parameter + "}}", "ShowPdfService"), "PDF服务端展示成功");
+                Assert.Equal("True Normal", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
+                Success(Service.Call("{\"Method\":\"ClosePdfService\"}", "ClosePdfService"), "PDF服务端隐藏成功");
+                Assert.Equal("False Minimized", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
+            }
         }
 
         [Fact]

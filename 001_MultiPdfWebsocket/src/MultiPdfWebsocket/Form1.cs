@@ -230,6 +230,7 @@ namespace MultiPdfWebsocket
             if (dialog == DialogResult.Yes)
             {
                 wssv.Stop();
+                notifyIcon1.Dispose();
                 System.Windows.Forms.Application.Exit();
             }
         }

@@ -601,20 +601,20 @@ namespace WebSocketDemo.Handler
         #region Pdf阅读客户端调用
         public void OCX_Show(int posx,int posy,int width,int height,bool topmost)
         {
+            mainform.WindowState = FormWindowState.Normal;
             mainform.Visible = true;
             Point p=new Point(posx,posy);
             mainform.Location = p;
             mainform.Width = width;
             mainform.Height = height;
-            mainform.WindowState = FormWindowState.Normal;
             mainform.TopMost = topmost;
            mainform.Activate();
         }
 
         public void OCX_TopMost(bool topmost)
         {
-            mainform.Visible = true;
             mainform.WindowState = FormWindowState.Normal;
+            mainform.Visible = true;
             mainform.TopMost = topmost;
             mainform.Activate();
 
