@@ -43,7 +43,7 @@ namespace RendaTia.MulTiCAComSrv
                 Logger.Log(String.Format("SKF_EnumDev Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 return new String[] { };
             }
-            else if (Count > 1)
+            else if (Count > 2)
             {
                 // The list is NUL-separated and ends in a double NUL; dropping the last two bytes
                 // keeps a trailing empty name out, so "A\0B\0\0" (Count 5) splits into "A" and
@@ -70,9 +70,8 @@ namespace RendaTia.MulTiCAComSrv
             if (Result != SOF_ERROR_CONST.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
-                // A failed wait is reported as event 1 with an empty name, which callers cannot
-                // tell from a real event 1.
-                return new WaitForDevEventArg("", 1);
+                // A failed wait is reported as null, as the base class documents.
+                return null;
             }
             else
             {

@@ -60,8 +60,8 @@ namespace RendaTia.MulTiCAComSrv
             while (true)
             {
                 WaitForDevEventArg Event = Key.WaitForDevEvent();
-                // 监听失败时返回空名称，稍候再试，避免空转
-                if (String.IsNullOrEmpty(Event.KeyName))
+                // 监听失败时返回null(或空名称)，稍候再试，避免空转
+                if (Event == null || String.IsNullOrEmpty(Event.KeyName))
                 {
                     Thread.Sleep(1000);
                     continue;

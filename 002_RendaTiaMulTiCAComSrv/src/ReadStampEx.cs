@@ -39,12 +39,12 @@ namespace RendaTia.MulTiCAComSrv
                 // - 1 is read; a zero or negative count leaves SealList empty.
                 Int32 Count = GetSealCountAPI.Invoke(Handle.DeviceHandle);
                 Logger.Log(String.Format("KG_GetSealCount 执行返回：{0}", Count));
-                // The first buffer is sized from an empty KGStampData so the second call can fill
-                // a whole struct that BytesToStuct then reads back.
-                Buffer = StructToBytes(new KGStampData());
-                BufferLength = (uint)Buffer.Length;
                 for (Int32 Index = 0; Index < Count; Index++)
                 {
+                    // Each seal's buffer is sized from an empty KGStampData so the second call can
+                    // fill a whole struct that BytesToStuct then reads back.
+                    Buffer = StructToBytes(new KGStampData());
+                    BufferLength = (uint)Buffer.Length;
                     // 获取图片大小
                     GetSealInfoAPI.Invoke(Handle.DeviceHandle, Index, 0, null, out BufferLength);
                     Logger.Log("KG_GetSealInfoAPI 第一次执行！");

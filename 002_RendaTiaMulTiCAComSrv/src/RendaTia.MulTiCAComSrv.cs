@@ -60,7 +60,7 @@ namespace RendaTia.MulTiCAComSrv
                 Logger.Log("SKF_EnumDev Fail! ErrorCode:0x" + RTN.ToString("X8"));
                 return new string[0];
             }
-            else if (UKeyListLEN != 0)
+            else if (UKeyListLEN > 2)
             {
                 return Encoding.UTF8.GetString(UKeyListBytes.Take((int)UKeyListLEN - 2).ToArray())
                     .Split('\0');
@@ -284,7 +284,7 @@ namespace RendaTia.MulTiCAComSrv
                 Logger.Log((CertType ? "SKF_ExportCertificate(Sign) Fail! ErrorCode:0x" : "SKF_ExportEncCertificate(Enc) Fail! ErrorCode:0x") + RTN.ToString("X8"));
                 return null;
             }
-            else if (ExportLEN < 0)
+            else if (ExportLEN == 0)
             {
                 Logger.Log((CertType ? "SKF_ExportCertificate(Sign)" : "SKF_ExportCertificate(Enc)") + " Fail! ErrorInfo:Cert Is Null");
                 return null;
@@ -308,7 +308,7 @@ namespace RendaTia.MulTiCAComSrv
             if (RTN != SKFAPI.SAR_OK)
             {
                 Logger.Log("SKF_WaitForDevEvent Fail! ErrorCode:0x" + RTN.ToString("X8"));
-                return new WaitForDevEventArg("",1);
+                return null;
             }
 
             return new WaitForDevEventArg(Encoding.UTF8.GetString(NameBytes.Take((int)NameLEN).ToArray()),(int)Event);
@@ -491,6 +491,7 @@ namespace RendaTia.MulTiCAComSrv
             UInt32 DataLEN = (UInt32)bData.Length;
 
             RTN = DigestAPI(HashHandle, bData, DataLEN, HashData, out HashDataLength);
+            CloseHandleAPI(HashHandle);
             if (RTN != SKFAPI.SAR_OK)
             {
                 Logger.Log("SKF_Digest Fail! ErrorCode:0x" + RTN.ToString("X8"));
@@ -528,30 +529,40 @@ namespace RendaTia.MulTiCAComSrv
 
             byte[] Read = new byte[RLen];
 
-            using (FileStream Reader = new FileStream(SignFilePath, FileMode.Open, FileAccess.Read))
+            try
             {
-                long RReamin = Reader.Length;
-
-                while (RReamin != 0)
+                using (FileStream Reader = new FileStream(SignFilePath, FileMode.Open, FileAccess.Read))
                 {
-                    if (RReamin < C_INBUFFER_LENGTH)
-                    {
-                        RLen = (int)RReamin;
-                    }
+                    long RReamin = Reader.Length;
 
-                    Reader.Read(Read, 0, RLen);
-                    RReamin -= RLen;
-
-                    RTN = DigestUpdateAPI(HashHandle, Read, (UInt32)RLen);
-                    if (RTN != SKFAPI.SAR_OK)
+                    while (RReamin != 0)
                     {
-                        Logger.Log("SKF_DigestUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
-                        return false;
+                        if (RReamin < C_INBUFFER_LENGTH)
+                        {
+                            RLen = (int)RReamin;
+                        }
+
+                        Reader.Read(Read, 0, RLen);
+                        RReamin -= RLen;
+
+                        RTN = DigestUpdateAPI(HashHandle, Read, (UInt32)RLen);
+                        if (RTN != SKFAPI.SAR_OK)
+                        {
+                            Logger.Log("SKF_DigestUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                            CloseHandleAPI(HashHandle);
+                            return false;
+                        }
                     }
                 }
             }
+            catch
+            {
+                CloseHandleAPI(HashHandle);
+                throw;
+            }
 
             RTN = DigestFinalAPI(HashHandle, HashData, out HashDataLength);
+            CloseHandleAPI(HashHandle);
             if (RTN != SKFAPI.SAR_OK)
             {
                 Logger.Log("SKF_DigestFinal Fail! ErrorCode:0x" + RTN.ToString("X8"));
@@ -631,6 +642,7 @@ namespace RendaTia.MulTiCAComSrv
                                 bCiphertext.AddRange(OutData.Take((int)OutDataLEN));
                                 Cipher = Convert.ToBase64String(Cipherbyte);
                                 Ciphertext = Convert.ToBase64String(bCiphertext.ToArray());
+                                CloseHandleAPI(KeyHandle);
                                 return true;
                             }
                         }
@@ -702,6 +714,7 @@ namespace RendaTia.MulTiCAComSrv
                         {
                             bPlaintext.AddRange(OutData.Take((int)OutDataLEN));
                             Plaintext = Encoding.UTF8.GetString(bPlaintext.ToArray());
+                            CloseHandleAPI(KeyHandle);
                             return true;
                         }
                     }
@@ -760,56 +773,65 @@ namespace RendaTia.MulTiCAComSrv
                     else
                     {
                         bool Success = true;
-                        using (FileStream RFile = new FileStream(PlainFilePath, FileMode.Open))
+                        try
                         {
-                            using (FileStream WFile = new FileStream(CipherFilePath, FileMode.Create))
+                            using (FileStream RFile = new FileStream(PlainFilePath, FileMode.Open, FileAccess.Read))
                             {
-                                byte[] Read = new byte[C_INBUFFER_LENGTH];
-                                byte[] Out = new byte[C_OUTBUFFER_LENGTH];
-
-                                int RLen = C_INBUFFER_LENGTH;
-                                UInt32 WLen = C_OUTBUFFER_LENGTH;
-                                long RReamin = RFile.Length;
-
-                                while (RReamin != 0)
+                                using (FileStream WFile = new FileStream(CipherFilePath, FileMode.Create))
                                 {
-                                    if (RReamin < C_INBUFFER_LENGTH)
-                                    {
-                                        RLen = (int)RReamin;
-                                    }
-                                    RReamin -= RLen;
+                                    byte[] Read = new byte[C_INBUFFER_LENGTH];
+                                    byte[] Out = new byte[C_OUTBUFFER_LENGTH];
 
-                                    RFile.Read(Read, 0, RLen);
+                                    int RLen = C_INBUFFER_LENGTH;
+                                    UInt32 WLen = C_OUTBUFFER_LENGTH;
+                                    long RReamin = RFile.Length;
 
-                                    WLen = C_OUTBUFFER_LENGTH;
-                                    RTN = EncryptUpdateAPI(KeyHandle, Read, (UInt32)RLen, Out, out WLen);
-                                    if (RTN != SKFAPI.SAR_OK)
+                                    while (RReamin != 0)
                                     {
-                                        Logger.Log("SKF_EncryptUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
-                                        Success = false;
-                                        break;
-                                    }
-                                    WFile.Write(Out, 0, (int)WLen);
+                                        if (RReamin < C_INBUFFER_LENGTH)
+                                        {
+                                            RLen = (int)RReamin;
+                                        }
+                                        RReamin -= RLen;
 
-                                    if (RReamin == 0)
-                                    {
+                                        RFile.Read(Read, 0, RLen);
+
                                         WLen = C_OUTBUFFER_LENGTH;
-                                        RTN = EncryptFinalAPI(KeyHandle, Out, out WLen);
+                                        RTN = EncryptUpdateAPI(KeyHandle, Read, (UInt32)RLen, Out, out WLen);
                                         if (RTN != SKFAPI.SAR_OK)
                                         {
-                                            Logger.Log("SKF_EncryptFinal Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                                            Logger.Log("SKF_EncryptUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
                                             Success = false;
                                             break;
                                         }
                                         WFile.Write(Out, 0, (int)WLen);
+
+                                        if (RReamin == 0)
+                                        {
+                                            WLen = C_OUTBUFFER_LENGTH;
+                                            RTN = EncryptFinalAPI(KeyHandle, Out, out WLen);
+                                            if (RTN != SKFAPI.SAR_OK)
+                                            {
+                                                Logger.Log("SKF_EncryptFinal Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                                                Success = false;
+                                                break;
+                                            }
+                                            WFile.Write(Out, 0, (int)WLen);
+                                        }
+                                        WFile.Flush();
                                     }
-                                    WFile.Flush();
                                 }
                             }
+                        }
+                        catch
+                        {
+                            CloseHandleAPI(KeyHandle);
+                            throw;
                         }
                         if (Success)
                         {
                             Cipher = Convert.ToBase64String(Cipherbyte);
+                            CloseHandleAPI(KeyHandle);
                             return true;
                         }
                     }
@@ -854,55 +876,64 @@ namespace RendaTia.MulTiCAComSrv
                 else
                 {
                     bool Success = true;
-                    using (FileStream RFile = new FileStream(CipherFilePath, FileMode.Open))
+                    try
                     {
-                        using (FileStream WFile = new FileStream(PlainFilePath, FileMode.Create))
+                        using (FileStream RFile = new FileStream(CipherFilePath, FileMode.Open, FileAccess.Read))
                         {
-                            byte[] Read = new byte[C_INBUFFER_LENGTH];
-                            byte[] Out = new byte[C_OUTBUFFER_LENGTH];
-
-                            int RLen = C_INBUFFER_LENGTH;
-                            UInt32 WLen = C_OUTBUFFER_LENGTH;
-                            long RReamin = RFile.Length;
-
-                            while (RReamin != 0)
+                            using (FileStream WFile = new FileStream(PlainFilePath, FileMode.Create))
                             {
-                                if (RReamin < C_INBUFFER_LENGTH)
-                                {
-                                    RLen = (int)RReamin;
-                                }
-                                RReamin -= RLen;
+                                byte[] Read = new byte[C_INBUFFER_LENGTH];
+                                byte[] Out = new byte[C_OUTBUFFER_LENGTH];
 
-                                RFile.Read(Read, 0, RLen);
+                                int RLen = C_INBUFFER_LENGTH;
+                                UInt32 WLen = C_OUTBUFFER_LENGTH;
+                                long RReamin = RFile.Length;
 
-                                WLen = C_OUTBUFFER_LENGTH;
-                                RTN = DecryptUpdateAPI(KeyHandle, Read, (UInt32)RLen, Out, out WLen);
-                                if (RTN != SKFAPI.SAR_OK)
+                                while (RReamin != 0)
                                 {
-                                    Logger.Log("SKF_EncryptUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
-                                    Success = false;
-                                    break;
-                                }
-                                WFile.Write(Out, 0, (int)WLen);
+                                    if (RReamin < C_INBUFFER_LENGTH)
+                                    {
+                                        RLen = (int)RReamin;
+                                    }
+                                    RReamin -= RLen;
 
-                                if (RReamin == 0)
-                                {
+                                    RFile.Read(Read, 0, RLen);
+
                                     WLen = C_OUTBUFFER_LENGTH;
-                                    RTN = DecryptFinalAPI(KeyHandle, Out, out WLen);
+                                    RTN = DecryptUpdateAPI(KeyHandle, Read, (UInt32)RLen, Out, out WLen);
                                     if (RTN != SKFAPI.SAR_OK)
                                     {
-                                        Logger.Log("SKF_EncryptFinal Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                                        Logger.Log("SKF_EncryptUpdate Fail! ErrorCode:0x" + RTN.ToString("X8"));
                                         Success = false;
                                         break;
                                     }
                                     WFile.Write(Out, 0, (int)WLen);
+
+                                    if (RReamin == 0)
+                                    {
+                                        WLen = C_OUTBUFFER_LENGTH;
+                                        RTN = DecryptFinalAPI(KeyHandle, Out, out WLen);
+                                        if (RTN != SKFAPI.SAR_OK)
+                                        {
+                                            Logger.Log("SKF_EncryptFinal Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                                            Success = false;
+                                            break;
+                                        }
+                                        WFile.Write(Out, 0, (int)WLen);
+                                    }
+                                    WFile.Flush();
                                 }
-                                WFile.Flush();
                             }
                         }
                     }
+                    catch
+                    {
+                        CloseHandleAPI(KeyHandle);
+                        throw;
+                    }
                     if (Success)
                     {
+                        CloseHandleAPI(KeyHandle);
                         return true;
                     }
                 }
@@ -962,6 +993,7 @@ namespace RendaTia.MulTiCAComSrv
                     if (RTN != SKFAPI.SAR_OK)
                     {
                         Logger.Log("SKF_GetFileInfo Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                        FilesList[i] = "";
                         continue;
                     }
 
@@ -972,6 +1004,7 @@ namespace RendaTia.MulTiCAComSrv
                     if (RTN != SKFAPI.SAR_OK)
                     {
                         Logger.Log("SKF_ReadFile Fail! ErrorCode:0x" + RTN.ToString("X8"));
+                        FilesList[i] = "";
                     }
                     else
                     {

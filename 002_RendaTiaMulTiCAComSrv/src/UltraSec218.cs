@@ -40,9 +40,8 @@ namespace RendaTia.MulTiCAComSrv
             if (Result != SOF_ERROR_CONST.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
-                // A failed wait is reported as event 1 with an empty name, which callers cannot
-                // tell from a real event 1.
-                return new WaitForDevEventArg("", 1);
+                // A failed wait is reported as null, as the base class documents.
+                return null;
             }
             else
             {
@@ -66,7 +65,7 @@ namespace RendaTia.MulTiCAComSrv
                 Logger.Log(String.Format("SKF_EnumDev Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 return new String[] { };
             }
-            else if (Count > 1)
+            else if (Count > 2)
             {
                 // The NUL-separated list ends in a double NUL, so the last two bytes are cut
                 // before splitting; "A\0B\0\0" gives "A" and "B".

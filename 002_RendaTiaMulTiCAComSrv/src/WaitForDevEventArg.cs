@@ -2,7 +2,7 @@ using System;
 
 namespace RendaTia.MulTiCAComSrv
 {
-    struct WaitForDevEventArg
+    class WaitForDevEventArg
     {
         public readonly string KeyName;
         public readonly bool IsInsert;

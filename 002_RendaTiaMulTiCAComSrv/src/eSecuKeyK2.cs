@@ -53,9 +53,8 @@ namespace RendaTia.MulTiCAComSrv
             if (Result != SOF_ERROR_CONST.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
-                // A failed wait is reported as event 1 with an empty name, which callers cannot
-                // tell from a real event 1.
-                return new WaitForDevEventArg("", 1);
+                // A failed wait is reported as null, as the base class documents.
+                return null;
             }
             else
             {

@@ -54,7 +54,7 @@ typedef struct { uint16_t szStampName[64], szOwnerName[64]; ULONG dwStampType, d
 
 /* a device, application or container handle: the key folder */
 typedef struct { char path[1024]; char name[256]; } HANDLE_DEV;
-/* a hash or session key handle */
+/* a hash or session key handle, freed by SKF_CloseHandle */
 typedef struct { EVP_MD_CTX *md; EVP_CIPHER_CTX *cipher; uint8_t key[16]; } HANDLE_KEY;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -431,8 +431,6 @@ ULONG SKF_DigestFinal(HANDLE_KEY *hHash, uint8_t *pHashData, ULONG *pulHashLen)
     unsigned int len = 0;
     int ok = EVP_DigestFinal_ex(hHash->md, pHashData, &len);
     *pulHashLen = len;
-    EVP_MD_CTX_free(hHash->md);
-    free(hHash);
     return ok == 1 ? SAR_OK : SAR_FAIL;
 }
 

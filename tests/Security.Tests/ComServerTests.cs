@@ -143,6 +143,28 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ReadStampExReadsEverySealWhenAPictureIsSmallerThanTheSealRecord()
+        {
+            string Seals = Path.Combine(KeyFolders.Folder("HK20045", "KEYB"), "seals");
+            Directory.Move(Seals, Seals + ".saved");
+            try
+            {
+                Directory.CreateDirectory(Seals);
+                foreach (string Name in new[] { "0", "1" })
+                {
+                    File.WriteAllText(Path.Combine(Seals, Name + ".info"), "印章" + Name + "\n李四\n1\n40\n40\n");
+                    File.WriteAllBytes(Path.Combine(Seals, Name + ".pic"), new byte[100]);
+                }
+                Assert.Equal(new[] { "印章0", "印章1" }, XDocument.Parse(CA.GetSeal(KeyFolders.HaiKey)).Root.Elements("Seal").Select(Seal => (string)Seal.Element("Name")));
+            }
+            finally
+            {
+                Directory.Delete(Seals, true);
+                Directory.Move(Seals + ".saved", Seals);
+            }
+        }
+
+        [Fact]
         public void AnUnknownIndexGetsTheFailureValues()
         {
             Assert.Null(CA.GetKeyInfo("NOSUCHKEY"));
