@@ -224,6 +224,7 @@ namespace RendaTia.MulTiCATools
                 if (item.Text == KeyIndex)
                 {
                     this.tabControl1.TabPages.Remove(item);
+                    item.Dispose();
                     break;
                 }
             }

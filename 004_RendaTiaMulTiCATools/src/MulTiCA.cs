@@ -18,6 +18,8 @@ namespace RendaTia.MulTiCATools
 
         private void OnInsertEvent(String KeyIndex)
         {
+            // An index already held is skipped, so a poll retried after an error adds no duplicate.
+            if (DicPIN.ContainsKey(KeyIndex)) return;
             // The key's info is read before the issuer check, so rejected keys are still queried.
             MulTiCAInfo usbKeySlstrInfo = new MulTiCAInfo(KeyIndex, MulTiCACom.GetKeyInfo(KeyIndex));
             //判断是否是指定颁发者发的key
@@ -26,8 +28,7 @@ namespace RendaTia.MulTiCATools
                 // The list and DicPIN must stay in step. CachedPassword, ChangeUserPIN and the PIN
                 // fallbacks index DicPIN directly and throw for an index not added here.
                 MulTiCAInfoList.Add(usbKeySlstrInfo);
-                // An empty string means no PIN is cached for this key. Adding an index twice would
-                // throw, so this must only run for indexes not yet processed.
+                // An empty string means no PIN is cached for this key.
                 DicPIN.Add(KeyIndex, "");
                 try
                 {
@@ -73,10 +74,10 @@ namespace RendaTia.MulTiCATools
         #endregion
 
         /// <summary>
-        /// Entries come from splitting on '|'. A key is kept only if its trimmed issuer CN equals
+        /// Entries come from splitting on ','. A key is kept only if its trimmed issuer CN equals
         /// one whole entry exactly.
         /// </summary>
-        private List<string> IssuerCN = new List<string>("国政通人民政务信息公示服务平台系统,国政通密码应用支撑系统,河南省人民政府服务平台,海南省人民政府服务平台,广东省人民政府服务平台,齐鲁e+登录认证服务数字证书认证系统,天津市人民政府数字证书认证中心,广西政务公开服务平台数字证书认证中心,云南省人民政府微信公开平台,内蒙古自治区政府服务平台数字证书认证管理中心,四川省人民政府门户网站数字证书认证管理中心,广西政务服务一体化平台数字证书认证管理中心,吉林省人民政府门户网站数字证书认证管理中心,国政通数字证书服务平台系统,甘肃省人民政府门户网站数字证书认证中心".Split('|'));
+        private List<string> IssuerCN = new List<string>("国政通人民政务信息公示服务平台系统,国政通密码应用支撑系统,河南省人民政府服务平台,海南省人民政府服务平台,广东省人民政府服务平台,齐鲁e+登录认证服务数字证书认证系统,天津市人民政府数字证书认证中心,广西政务公开服务平台数字证书认证中心,云南省人民政府微信公开平台,内蒙古自治区政府服务平台数字证书认证管理中心,四川省人民政府门户网站数字证书认证管理中心,广西政务服务一体化平台数字证书认证管理中心,吉林省人民政府门户网站数字证书认证管理中心,国政通数字证书服务平台系统,甘肃省人民政府门户网站数字证书认证中心".Split(','));
 
         private List<MulTiCAInfo> MulTiCAInfoList = new List<MulTiCAInfo>();
 
@@ -305,10 +306,11 @@ namespace RendaTia.MulTiCATools
         public String EnumKeyToJSON()
         {
             string MulTiCAJsonInfo = "";
+            var Json = new System.Web.Script.Serialization.JavaScriptSerializer();
             foreach (MulTiCAInfo usbkeyslstrInfo in MulTiCAInfoList)
             {
                 // Each item is prefixed with a comma. With two keys this builds ",{...},{...}".
-                MulTiCAJsonInfo += @",{""Index"":""" + usbkeyslstrInfo.Index + @""",""SerialNumber"": """ + usbkeyslstrInfo.SerialNumber + @""",""SubjectCN"":""" + usbkeyslstrInfo.SigningCertificate.Subject.CN + @""",""IssuerCN"":""" + usbkeyslstrInfo.SigningCertificate.Issuer.CN + @""",""NotBefore"":""" + usbkeyslstrInfo.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss") + @""",""NotAfter"":""" + usbkeyslstrInfo.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss") + @"""}";
+                MulTiCAJsonInfo += @",{""Index"":""" + usbkeyslstrInfo.Index + @""",""SerialNumber"": """ + usbkeyslstrInfo.SerialNumber + @""",""SubjectCN"":" + Json.Serialize(usbkeyslstrInfo.SigningCertificate.Subject.CN) + @",""IssuerCN"":" + Json.Serialize(usbkeyslstrInfo.SigningCertificate.Issuer.CN) + @",""NotBefore"":""" + usbkeyslstrInfo.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss") + @""",""NotAfter"":""" + usbkeyslstrInfo.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss") + @"""}";
             }
             // The leading comma is cut and brackets are added, giving "[{...},{...}]". With no
             // keys the result is "" rather than "[]".
@@ -619,18 +621,17 @@ namespace RendaTia.MulTiCATools
                     if (ProcessedInsertKeyIndexs != keyIndexs)
                     {
                         // The change check compares the whole '|'-joined strings, and each index
-                        // is then tested with string Contains, a substring match against the other
-                        // joined string, not a match on split entries.
-                        foreach (string keyIndex in keyIndexs.Split('|'))
+                        // is then looked up among the split entries of the other string.
+                        foreach (string keyIndex in keyIndexs.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            if (!ProcessedInsertKeyIndexs.Contains(keyIndex))
+                            if (Array.IndexOf(ProcessedInsertKeyIndexs.Split('|'), keyIndex) < 0)
                             {
                                 OnInsertEvent(keyIndex);
                             }
                         }
-                        foreach (string keyIndex in ProcessedInsertKeyIndexs.Split('|'))
+                        foreach (string keyIndex in ProcessedInsertKeyIndexs.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            if (!keyIndexs.Contains(keyIndex))
+                            if (Array.IndexOf(keyIndexs.Split('|'), keyIndex) < 0)
                             {
                                 OnRemoveEvent(keyIndex);
                             }
@@ -639,12 +640,14 @@ namespace RendaTia.MulTiCATools
                         // are both measured against the previous snapshot.
                         ProcessedInsertKeyIndexs = keyIndexs;
                     }
-                    // Polling every 500 ms. Any exception in the body is swallowed so the loop
-                    // keeps running.
+                    // Polling every 500 ms. An exception in the body is logged and the loop waits the
+                    // same 500 ms before it polls again.
                     Thread.Sleep(500);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.Log("轮询钥匙插拔失败", ex);
+                    Thread.Sleep(500);
                 }
             }
         }

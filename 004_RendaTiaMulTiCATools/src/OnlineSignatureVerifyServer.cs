@@ -439,6 +439,7 @@ namespace RendaTia.MulTiCATools
             catch (WebException webEx)
             {
                 response = (HttpWebResponse)webEx.Response;
+                response?.Close();
                 OutMsg = webEx.Message;
                 return false;
             }
