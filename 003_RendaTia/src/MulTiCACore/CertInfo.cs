@@ -1,6 +1,8 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace RendaTia.MulTiCACore {
     public struct CertDetailsInfo {
@@ -13,9 +15,9 @@ namespace RendaTia.MulTiCACore {
             L = "";
             S = "";
             C = "";
-            // Splitting on every comma breaks values that contain a quoted comma; a repeated key
-            // such as two OU parts keeps only the last one.
-            foreach (string key in _OwnerInfo.Split(',')) {
+            // Commas inside a quoted value do not split it, and the value's quotes are dropped; a
+            // repeated key such as two OU parts keeps only the last one.
+            foreach (string key in Regex.Split(_OwnerInfo, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(Part => Regex.Replace(Part, "=\\s*\"(.*)\"\\s*$", "=$1"))) {
                 if (key.Trim().StartsWith("CN=")) {
                     CN = key.Trim().Substring(3);
                 } else if (key.Trim().StartsWith("OU=")) {

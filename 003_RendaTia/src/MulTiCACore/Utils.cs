@@ -51,13 +51,16 @@ namespace RendaTia.MulTiCACore
         public static String GetStartupPath()
         {
             RegistryView RV = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            RegistryKey Key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RV).OpenSubKey("SOFTWARE\\西安筑通软件科技有限公司");
-            if (Key != null)
+            using (RegistryKey BaseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RV))
+            using (RegistryKey Key = BaseKey.OpenSubKey("SOFTWARE\\西安筑通软件科技有限公司"))
             {
-                object StartupPath = Key.GetValue("MulTiCAToolsInstallPath");
-                if (StartupPath != null)
+                if (Key != null)
                 {
-                    return StartupPath.ToString();
+                    object StartupPath = Key.GetValue("MulTiCAToolsInstallPath");
+                    if (StartupPath != null)
+                    {
+                        return StartupPath.ToString();
+                    }
                 }
             }
             return "D:\\工作目录\\07 多CA认证平台\\Release";
@@ -74,22 +77,21 @@ namespace RendaTia.MulTiCACore
         }
 
         /// <summary>
-        /// Draws each character uniformly from the 94 printable ASCII characters other than space.
-        /// Only the 32-bit seed comes from the cryptographic generator; the characters themselves
-        /// come from System.Random. Length 0 or a negative value returns an empty string.
+        /// Draws each character from the 94 printable ASCII characters other than space, each one
+        /// from four bytes of the cryptographic generator. Length 0 or a negative value returns an
+        /// empty string.
         /// </summary>
         public static string GetRandomString(int Length)
         {
             string Range = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~";
             byte[] Radom = new byte[4];
             RNGCryptoServiceProvider Seed = new RNGCryptoServiceProvider();
-            Seed.GetBytes(Radom);
-            Random Rad = new Random(BitConverter.ToInt32(Radom, 0));
             string rand = "";
             for (int i = 0; i < Length; i++)
             {
-                // The upper bound of Next is exclusive, so the index ranges from 0 to 93.
-                rand = rand + Range.Substring(Rad.Next(0, Range.Length), 1);
+                // The remainder by the range's length puts the index between 0 and 93.
+                Seed.GetBytes(Radom);
+                rand = rand + Range.Substring((int)(BitConverter.ToUInt32(Radom, 0) % (uint)Range.Length), 1);
             }
             return rand;
         }
