@@ -9,17 +9,19 @@ namespace RendaTia.MulTiCAVerify
     {
         public static MulTiCACore.IMulTiCA GetClientMulTiCA(String ClientCode)
         {
-            var RegKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\西安筑通软件科技有限公司\\");
-
-            if (RegKey != null && RegKey.GetValue(ClientCode) != null)
+            using (var BaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (var RegKey = BaseKey.OpenSubKey("SOFTWARE\\西安筑通软件科技有限公司\\"))
             {
-                try
+                if (RegKey != null && RegKey.GetValue(ClientCode) != null)
                 {
-                    return ((MulTiCACore.IProvideMulTiCA)System.Activator.CreateInstance(System.Reflection.Assembly.LoadFrom(RegKey.GetValue(ClientCode).ToString()).GetType("RendaTia.MulTiCATools.ProvideMulTiCA"))).GetMulTiCA();
-                }
-                catch (System.Exception ex)
-                {
-                    MulTiCACore.Logger.Log(String.Format("GetClientMulTiCA({0}) Failed.", ClientCode), ex);
+                    try
+                    {
+                        return ((MulTiCACore.IProvideMulTiCA)System.Activator.CreateInstance(System.Reflection.Assembly.LoadFrom(RegKey.GetValue(ClientCode).ToString()).GetType("RendaTia.MulTiCATools.ProvideMulTiCA"))).GetMulTiCA();
+                    }
+                    catch (System.Exception ex)
+                    {
+                        MulTiCACore.Logger.Log(String.Format("GetClientMulTiCA({0}) Failed.", ClientCode), ex);
+                    }
                 }
             }
             return null;

@@ -112,7 +112,7 @@ namespace RendaTia.MulTiCAVerify
             String ResultOutMsg = "";
             String ResultVerify = "";
             ResultVerify = _CA.OnlineVerify(out ResultOutMsg, Index, PIN) ? "1" : "0";
-            return "{'Statue':'" + ResultVerify + "','OutMsg':'" + ResultOutMsg + "'}";
+            return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "Statue", ResultVerify }, { "OutMsg", ResultOutMsg } });
         }
 
         public String VerifyUserPIN(String UserPIN, String Index)
@@ -120,7 +120,7 @@ namespace RendaTia.MulTiCAVerify
             Int32 ResultRetryCount = 0;
             String ResultVerify = "";
             ResultVerify = _CA.VerifyUserPIN(UserPIN, out ResultRetryCount, Index) ? "1" : "0";
-            return "{'Statue':'" + ResultVerify + "','RetryCount':'" + ResultRetryCount.ToString() + "'}";
+            return new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "Statue", ResultVerify }, { "RetryCount", ResultRetryCount.ToString() } });
         }
 
         public Boolean AssignClient(String ClientCode)
