@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -110,6 +112,7 @@ namespace Security.Tests
             Success(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":3}}", "SetPageIndex"));
             Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "3");
             Failure(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":4}}", "SetPageIndex"), "未打开文件，请打开文件后操作");
+            Failure(Service.Call("{\"Method\":\"SetPageIndex\",\"Parameter\":{\"PageIndex\":0}}", "SetPageIndex"), "未打开文件，请打开文件后操作");
             Success(Service.Call("{\"Method\":\"GoToBookMarkByBookMarkName\",\"Parameter\":{\"BookMarkName\":\"Terms\"}}", "GoToBookMarkByBookMarkName"), "书签跳转成功");
             Success(Service.Call("{\"Method\":\"GetCurPageNo\"}", "GetCurPageNo"), "2");
             Failure(Service.Call("{\"Method\":\"GoToBookMarkByBookMarkName\",\"Parameter\":{\"BookMarkName\":\"Absent\"}}", "GoToBookMarkByBookMarkName"), "未打开文件，请打开文件后操作");
@@ -193,6 +196,15 @@ namespace Security.Tests
                 Assert.Equal("True Normal", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
                 Success(Service.Call("{\"Method\":\"ClosePdfService\"}", "ClosePdfService"), "PDF服务端隐藏成功");
                 Assert.Equal("False Minimized", Service.OnWindow(() => Service.Form.Visible + " " + Service.Form.WindowState));
+            }
+        }
+
+        [Fact]
+        public void TheServiceAnswersOnLoopbackOnly()
+        {
+            foreach (IPAddress Address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(Interface => Interface.GetIPProperties().UnicastAddresses).Select(Unicast => Unicast.Address))
+            {
+                if (Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(Address)) Assert.Throws<SocketException>(() => new TcpClient().Connect(Address, 10055));
             }
         }
 

@@ -279,7 +279,7 @@ namespace MultiPdfWebsocket
             {
                 int intPort = 10055;
                 string strFnc = "/MIDEBEXPdfWebsocket/";
-                wssv = new WebSocketServer(intPort);
+                wssv = new WebSocketServer(System.Net.IPAddress.Loopback, intPort);
                 
                 wssv.AddWebSocketService<WebsocketHandler>(strFnc, (p) =>
                 {
@@ -300,7 +300,7 @@ namespace MultiPdfWebsocket
         private void axPDFView1_AfterOpenFile(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_AfterOpenFile!");
-            DoPostPdfEvent("Event_AfterOpenFile", "打开文件完成");
+            DoPostPdfEvent?.Invoke("Event_AfterOpenFile", "打开文件完成");
 
         }
 
@@ -308,7 +308,7 @@ namespace MultiPdfWebsocket
         {
             LogUtil.WriteLog("Event:axPDFView1_ButtonedSign!");
             m_istopmost = this.TopMost;
-            DoPostPdfEvent("Event_ButtonedSign", "用户点击电子签章按钮");
+            DoPostPdfEvent?.Invoke("Event_ButtonedSign", "用户点击电子签章按钮");
             this.TopMost = false;
             
         }
@@ -316,33 +316,33 @@ namespace MultiPdfWebsocket
         private void axPDFView1_AfterDelSignature(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_AfterDelSignature!");
-            DoPostPdfEvent("Event_AfterDelSignature", "删除签章完成");
+            DoPostPdfEvent?.Invoke("Event_AfterDelSignature", "删除签章完成");
         }
 
         private void axPDFView1_AfterSignPDF(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_AfterSignPDF!");
             this.TopMost = m_istopmost;
-            DoPostPdfEvent("Event_AfterSignPDF", "用户自主签章完成");
+            DoPostPdfEvent?.Invoke("Event_AfterSignPDF", "用户自主签章完成");
         }
 
         private void axPDFView1_ButtonedSignErr(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_ButtonedSignErr!");
             this.TopMost = m_istopmost;
-            DoPostPdfEvent("Event_ButtonedSignErr", "电子签章按钮执行失败");
+            DoPostPdfEvent?.Invoke("Event_ButtonedSignErr", "电子签章按钮执行失败");
         }
 
         private void axPDFView1_OnSaveComment(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_OnSaveComment!");
-            DoPostPdfEvent("Event_OnSaveComment", "打字机模式时点击对号事件");
+            DoPostPdfEvent?.Invoke("Event_OnSaveComment", "打字机模式时点击对号事件");
         }
 
         private void axPDFView1_OnmoveCacheSigComplete(object sender, EventArgs e)
         {
             LogUtil.WriteLog("Event:axPDFView1_OnmoveCacheSigComplete!");
-            DoPostPdfEvent("Event_OnMoveCacheSigComplete", "印章拖动时单击鼠标确认事件");
+            DoPostPdfEvent?.Invoke("Event_OnMoveCacheSigComplete", "印章拖动时单击鼠标确认事件");
         }
 
         private void 查看印章ToolStripMenuItem_Click(object sender, EventArgs e)
@@ -430,7 +430,7 @@ namespace MultiPdfWebsocket
             LogUtil.WriteLog("Event:axPDFView1_ToolBarButtoned!");
             int buttonID = e.buttonID;
             string eventname = "Event_ToolBarButtoned_" + buttonID.ToString();
-            DoPostPdfEvent(eventname, "工具栏按钮被点击");
+            DoPostPdfEvent?.Invoke(eventname, "工具栏按钮被点击");
         }
     }
 }

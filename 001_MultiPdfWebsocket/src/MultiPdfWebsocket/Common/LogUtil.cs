@@ -6,6 +6,8 @@ namespace MultiPdfWebsocket.Common
 {
     class LogUtil
     {
+        private static readonly object LogLock = new object();
+
         public static void WriteLog(string msg)
         {
             Console.Out.WriteLine(msg);
@@ -16,33 +18,43 @@ namespace MultiPdfWebsocket.Common
             }
             var filePath = System.AppDomain.CurrentDomain.BaseDirectory+"Log"+"\\MultiPdfWebsocket" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
 
-            try
+            lock (LogLock)
             {
-                using (StreamWriter streamWriter = File.AppendText(filePath))
+                try
                 {
-                    streamWriter.WriteLine("消息：" + msg);
+                    using (StreamWriter streamWriter = File.AppendText(filePath))
+                    {
+                        streamWriter.WriteLine("消息：" + msg);
 
-                    streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                    streamWriter.WriteLine("**************************************************");
+                        streamWriter.WriteLine("**************************************************");
 
-                    streamWriter.WriteLine();
+                        streamWriter.WriteLine();
 
-                    streamWriter.Flush();
-                }
-            }catch(IOException ex)
-            {
-                using (StreamWriter streamWriter = File.AppendText(filePath))
+                        streamWriter.Flush();
+                    }
+                }catch(IOException ex)
                 {
-                    streamWriter.WriteLine("异常：" + ex.Message);
+                    try
+                    {
+                        using (StreamWriter streamWriter = File.AppendText(filePath))
+                        {
+                            streamWriter.WriteLine("异常：" + ex.Message);
 
-                    streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyy-MM-dd HH:mm:ss"));
+                            streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyy-MM-dd HH:mm:ss"));
 
-                    streamWriter.WriteLine("**************************************************");
+                            streamWriter.WriteLine("**************************************************");
 
-                    streamWriter.WriteLine();
+                            streamWriter.WriteLine();
 
-                    streamWriter.Flush();
+                            streamWriter.Flush();
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        Console.Out.WriteLine("异常：" + ex.Message);
+                    }
                 }
             }
             

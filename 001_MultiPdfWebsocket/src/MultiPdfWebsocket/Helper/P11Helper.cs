@@ -46,6 +46,7 @@ namespace MultiPdfWebsocket.Helper
             }
             catch (Exception ex)
             {
+                LogUtil.WriteLog("getDeviceSn:Exception:" + ex.Message);
                 return _sn;
             }
             return _sn;
@@ -62,6 +63,7 @@ namespace MultiPdfWebsocket.Helper
             }
             catch (Exception ex)
             {
+                LogUtil.WriteLog("getSealInfoBySN:Exception:" + ex.Message);
                 return _signature;
             }
             return _signature;
@@ -135,7 +137,8 @@ namespace MultiPdfWebsocket.Helper
                 }
                 catch (Exception ex)
                 {
-                    return returnvalue;
+                    LogUtil.WriteLog("getSignatureInfoByHash:Exception:" + ex.Message);
+                    return "";
                 }
             return returnvalue;
         }

@@ -26,6 +26,12 @@ namespace WebSocketDemo.Handler
 
         protected override void OnMessage(MessageEventArgs e)
         {
+            // 消息在窗口线程上处理，窗体与控件只在其所属线程上调用
+            if (mainform.InvokeRequired)
+            {
+                mainform.Invoke(new Action(() => OnMessage(e)));
+                return;
+            }
 
 
             LogUtil.WriteLog("OnMessage!!!" + e.Data);
@@ -724,7 +730,7 @@ namespace WebSocketDemo.Handler
             int ret = -1;
             int ipagecounts = axPDFView1.GetPageCounts();
 
-            if (index <= ipagecounts)
+            if (index >= 1 && index <= ipagecounts)
             {
                 axPDFView1.TZGoToPage(index);
                 ret = 0;
