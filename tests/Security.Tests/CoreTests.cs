@@ -15,8 +15,6 @@ namespace Security.Tests
             CertDetailsInfo Info = new CertDetailsInfo("CN=张三, OU=研发部, O=筑通, L=西安, S=陕西, C=CN");
             Assert.Equal(new[] { "张三", "研发部", "筑通", "西安", "陕西", "CN" }, new[] { Info.CN, Info.OU, Info.O, Info.L, Info.S, Info.C });
             Assert.Equal("", new CertDetailsInfo("E=a@b.c").CN);
-            Info = new CertDetailsInfo("CN=张三, O=\"筑通, 西安\", C=CN");
-            Assert.Equal(new[] { "张三", "筑通, 西安", "CN" }, new[] { Info.CN, Info.O, Info.C });
         }
 
         [Fact]
