@@ -10,7 +10,7 @@ using ComMulTiCA = RendaTia.MulTiCAComSrv.MulTiCA;
 namespace Security.Tests
 {
     /// <summary>
-    /// 002's MulTiCA as a COM client sees it, over KeyManger, the key classes and the SKF key stand-in.
+    /// The COM server's MulTiCA as a COM client sees it, over KeyManger, the key classes and the SKF key stand-in.
     /// </summary>
     public class ComServerTests
     {

@@ -19,14 +19,29 @@ namespace MultiPdfWebsocket.Common
             var filePath = System.AppDomain.CurrentDomain.BaseDirectory+"Log"+"\\MultiPdfWebsocket" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt";
 
             lock (LogLock)
+            try
+            {
+                using (StreamWriter streamWriter = File.AppendText(filePath))
+                {
+                    streamWriter.WriteLine("消息：" + msg);
+
+                    streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+
+                    streamWriter.WriteLine("**************************************************");
+
+                    streamWriter.WriteLine();
+
+                    streamWriter.Flush();
+                }
+            }catch(IOException ex)
             {
                 try
                 {
                     using (StreamWriter streamWriter = File.AppendText(filePath))
                     {
-                        streamWriter.WriteLine("消息：" + msg);
+                        streamWriter.WriteLine("异常：" + ex.Message);
 
-                        streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyy-MM-dd HH:mm:ss"));
 
                         streamWriter.WriteLine("**************************************************");
 
@@ -34,27 +49,10 @@ namespace MultiPdfWebsocket.Common
 
                         streamWriter.Flush();
                     }
-                }catch(IOException ex)
+                }
+                catch (IOException)
                 {
-                    try
-                    {
-                        using (StreamWriter streamWriter = File.AppendText(filePath))
-                        {
-                            streamWriter.WriteLine("异常：" + ex.Message);
-
-                            streamWriter.WriteLine("时间：" + DateTime.Now.ToString("yyy-MM-dd HH:mm:ss"));
-
-                            streamWriter.WriteLine("**************************************************");
-
-                            streamWriter.WriteLine();
-
-                            streamWriter.Flush();
-                        }
-                    }
-                    catch (IOException)
-                    {
-                        Console.Out.WriteLine("异常：" + ex.Message);
-                    }
+                    Console.Out.WriteLine("异常：" + ex.Message);
                 }
             }
             
