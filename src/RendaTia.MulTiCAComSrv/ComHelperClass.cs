@@ -11,11 +11,11 @@ namespace RendaTia.MulTiCAComSrv
         public const String s_IID_IMulTiCA = "94BC5F92-861D-4E40-9CFF-BEC911F8AE48";
         public static readonly Guid IID_IMulTiCA = new Guid(s_IID_IMulTiCA);
         public const String s_CLSID_MulTiCA = "27540C02-1841-4C0E-8E2A-5FB7F8EA7A58";
-        public static readonly Guid CLSID_MulTiCA = new Guid("27540C02-1841-4C0E-8E2A-5FB7F8EA7A58");
+        public static readonly Guid CLSID_MulTiCA = new Guid(s_CLSID_MulTiCA);
         public const String s_IID_IMulTiCAEvent = "7FE32A1D-F239-45ad-8188-89738C6EDB6F";
 
         public const String s_IID_IClassFactory = "00000001-0000-0000-C000-000000000046";
-        public static readonly Guid IID_IClassFactory = new Guid("00000001-0000-0000-C000-000000000046");
+        public static readonly Guid IID_IClassFactory = new Guid(s_IID_IClassFactory);
         public static readonly Guid IID_IUnknown = new Guid("00000000-0000-0000-C000-000000000046");
 
         public const int RPC_C_AUTHN_LEVEL_PKT_PRIVACY = 6;

@@ -5,7 +5,7 @@ using RendaTia.MulTiCACore;
 namespace RendaTia.MulTiCAComSrv
 {
     [ComVisible(true)]
-    [Guid("27540C02-1841-4C0E-8E2A-5FB7F8EA7A58")]
+    [Guid(ComHelperClass.s_CLSID_MulTiCA)]
     [ProgId("MulTiCA.MulTiCACom")]
     [ClassInterface(ClassInterfaceType.None)]
     [ComDefaultInterface(typeof(IMulTiCA))]

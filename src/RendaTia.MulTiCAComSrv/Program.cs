@@ -47,8 +47,8 @@ namespace RendaTia.MulTiCAComSrv
             int hr = ComHelperClass.CoRegisterClassObject(
                 ComHelperClass.CLSID_MulTiCA,//CLSID of your COM object
                 new ComClassFactory(),//IClassFactory
-                4u,//CLSCTX_LOCAL_SERVER
-                1u,//REGCLS_MULTIPLEUSE
+                ComHelperClass.CLSCTX_LOCAL_SERVER,
+                ComHelperClass.REGCLS_MULTIPLEUSE,
                 out m_ComCookie);//Store returned cookie
 
             // A failed registration throws here, so the window never opens without a working

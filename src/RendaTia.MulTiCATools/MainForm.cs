@@ -11,8 +11,8 @@ namespace RendaTia.MulTiCATools
     partial class MainForm : Form
     {
         /// <summary>
-        /// The base handler runs first so every message keeps its normal processing; only message
-        /// 1026 is then acted on, and any exception from that is swallowed.
+        /// The base handler runs first so every message keeps its normal processing; only
+        /// WM_USER_WAKEUP is then acted on, and any exception from that is swallowed.
         /// </summary>
         protected override void WndProc(ref Message m)
         {
@@ -20,9 +20,9 @@ namespace RendaTia.MulTiCATools
             
             try
             {
-                // Message 1026 shows, restores and activates the window even while it is hidden in
+                // WM_USER_WAKEUP shows, restores and activates the window even while it is hidden in
                 // the tray.
-                if (m.Msg == 1026)
+                if (m.Msg == MulTiCACore.Utils.WM_USER_WAKEUP)
                 {
                     this.Show();
                     this.WindowState = FormWindowState.Normal;
