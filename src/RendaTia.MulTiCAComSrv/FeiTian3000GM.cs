@@ -38,7 +38,7 @@ namespace RendaTia.MulTiCAComSrv
             // Count holds the length the library reports back, and on success that length decides
             // how much of the buffer is decoded.
             Result = EnumDevAPI.Invoke(true, Buffer, out Count);
-            if (Result != SOF_ERROR_CONST.SAR_OK)
+            if (Result != SKFAPI.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_EnumDev Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 return new String[] { };
@@ -67,7 +67,7 @@ namespace RendaTia.MulTiCAComSrv
             uint Event;
             byte[] Buffer = new Byte[Count];
             Result = WaitForDevEventAPI.Invoke(Buffer, out Count, out Event);
-            if (Result != SOF_ERROR_CONST.SAR_OK)
+            if (Result != SKFAPI.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 // A failed wait is reported as null, as the base class documents.

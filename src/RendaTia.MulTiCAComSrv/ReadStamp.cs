@@ -28,7 +28,7 @@ namespace RendaTia.MulTiCAComSrv
             uint BufferLength = Properties.Settings.Default.BufferLength;
             byte[] Buffer = new byte[BufferLength];
             Result = ReadSealAPI.Invoke(Handle.DeviceHandle, Buffer, out BufferLength);
-            if (Result != SOF_ERROR_CONST.SAR_OK)
+            if (Result != SKFAPI.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_ReadSeal Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 // On any error the caller gets an empty SealList document, the same shape as a

@@ -4,12 +4,6 @@ using RendaTia.MulTiCACore;
 
 namespace RendaTia.MulTiCAComSrv
 {
-    /// <summary>SKF错误码</summary>
-    static class SOF_ERROR_CONST
-    {
-        public const UInt32 SAR_OK = SKFAPI.SAR_OK;
-    }
-
     /// <summary>表示SKF接口(GM/T 0016)的常用方法</summary>
     internal class SKFAPI
     {

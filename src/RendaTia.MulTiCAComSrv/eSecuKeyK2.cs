@@ -50,7 +50,7 @@ namespace RendaTia.MulTiCAComSrv
             uint Event;
             byte[] Buffer = new Byte[Count];
             Result = WaitForDevEventAPI.Invoke(Buffer, out Count, out Event);
-            if (Result != SOF_ERROR_CONST.SAR_OK)
+            if (Result != SKFAPI.SAR_OK)
             {
                 Logger.Log(String.Format("SKF_WaitForDevEvent Fail! ErrorCode:0x{0}", Result.ToString("X8")));
                 // A failed wait is reported as null, as the base class documents.
