@@ -10,7 +10,7 @@ namespace RendaTia.MulTiCAComSrv
         public WaitForDevEventArg(String Name, int Type)
         {
             KeyName = Name;
-            IsInsert = Type == 1 ? true : false;
+            IsInsert = Type == 1;
         }
     }
 }

@@ -1,4 +1,3 @@
-using RendaTia.MulTiCATools;
 using System;
 using System.IO;
 using System.Text;
