@@ -49,7 +49,7 @@ namespace RendaTia.MulTiCAComSrv
         private byte[] OwnerName;
         public UInt32 dwStampType;
         public UInt32 dwPicWidth;
-        public UInt32 dwPicHigth;
+        public UInt32 dwPicHeight;
         public UInt32 dwPicSize;
 
         public char[] szStampName { get { return System.Text.Encoding.Unicode.GetChars(StampName); } }

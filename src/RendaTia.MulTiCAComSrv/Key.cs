@@ -351,16 +351,16 @@ namespace RendaTia.MulTiCAComSrv
             UInt32 HashDataLength;
             if (StringSM3(Handle, SignMsg, ExportPublicKeyBytes, out HashData, out HashDataLength))
             {
-                SKF_ECCSIGNATUREBLOB ECCSIGNAUREBLOB = new SKF_ECCSIGNATUREBLOB();
+                SKF_ECCSIGNATUREBLOB ECCSIGNATUREBLOB = new SKF_ECCSIGNATUREBLOB();
 
-                RTN = ECCSignDataAPI(Handle.ContainerHandle, HashData, HashDataLength, out ECCSIGNAUREBLOB);
+                RTN = ECCSignDataAPI(Handle.ContainerHandle, HashData, HashDataLength, out ECCSIGNATUREBLOB);
                 if (RTN != SKFAPI.SAR_OK)
                 {
                     Logger.Log("SKF_ECCSignData Fail! ErrorCode:0x" + RTN.ToString("X8"));
                     return "";
                 }
 
-                return Convert.ToBase64String(StructToBytes(ECCSIGNAUREBLOB));
+                return Convert.ToBase64String(StructToBytes(ECCSIGNATUREBLOB));
             }
             else return "";
         }
@@ -384,9 +384,9 @@ namespace RendaTia.MulTiCAComSrv
             UInt32 HashDataLength;
             if (StringSM3(Handle, SignMsg, ExportPublicKeyBytes, out HashData, out HashDataLength))
             {
-                byte[] ECCSIGNAUREBLOB = Convert.FromBase64String(SignVal);
+                byte[] ECCSIGNATUREBLOB = Convert.FromBase64String(SignVal);
 
-                RTN = ECCVerifyAPI(Handle.DeviceHandle, ExportPublicKeyBytes, HashData, HashDataLength, ECCSIGNAUREBLOB);
+                RTN = ECCVerifyAPI(Handle.DeviceHandle, ExportPublicKeyBytes, HashData, HashDataLength, ECCSIGNATUREBLOB);
                 if (RTN != SKFAPI.SAR_OK)
                 {
                     Logger.Log("SKF_ECCVerify Fail! ErrorCode:0x" + RTN.ToString("X8"));
@@ -416,16 +416,16 @@ namespace RendaTia.MulTiCAComSrv
             UInt32 HashDataLength;
             if (FileSM3(Handle, SignFilePath, ExportPublicKeyBytes, out HashData, out HashDataLength))
             {
-                SKF_ECCSIGNATUREBLOB ECCSIGNAUREBLOB = new SKF_ECCSIGNATUREBLOB();
+                SKF_ECCSIGNATUREBLOB ECCSIGNATUREBLOB = new SKF_ECCSIGNATUREBLOB();
 
-                RTN = ECCSignDataAPI(Handle.ContainerHandle, HashData, HashDataLength, out ECCSIGNAUREBLOB);
+                RTN = ECCSignDataAPI(Handle.ContainerHandle, HashData, HashDataLength, out ECCSIGNATUREBLOB);
                 if (RTN != SKFAPI.SAR_OK)
                 {
                     Logger.Log("SKF_ECCSignData Fail! ErrorCode:0x" + RTN.ToString("X8"));
                     return "";
                 }
 
-                return Convert.ToBase64String(StructToBytes(ECCSIGNAUREBLOB));
+                return Convert.ToBase64String(StructToBytes(ECCSIGNATUREBLOB));
             }
             else return "";
         }
@@ -449,9 +449,9 @@ namespace RendaTia.MulTiCAComSrv
             UInt32 HashDataLength;
             if (FileSM3(Handle, SignFilePath, ExportPublicKeyBytes, out HashData, out HashDataLength))
             {
-                byte[] ECCSIGNAUREBLOB = Convert.FromBase64String(SignVal);
+                byte[] ECCSIGNATUREBLOB = Convert.FromBase64String(SignVal);
 
-                RTN = ECCVerifyAPI(Handle.DeviceHandle, ExportPublicKeyBytes, HashData, HashDataLength, ECCSIGNAUREBLOB);
+                RTN = ECCVerifyAPI(Handle.DeviceHandle, ExportPublicKeyBytes, HashData, HashDataLength, ECCSIGNATUREBLOB);
                 if (RTN != SKFAPI.SAR_OK)
                 {
                     Logger.Log("SKF_ECCVerify Fail! ErrorCode:0x" + RTN.ToString("X8"));
@@ -533,17 +533,17 @@ namespace RendaTia.MulTiCAComSrv
             {
                 using (FileStream Reader = new FileStream(SignFilePath, FileMode.Open, FileAccess.Read))
                 {
-                    long RReamin = Reader.Length;
+                    long RRemain = Reader.Length;
 
-                    while (RReamin != 0)
+                    while (RRemain != 0)
                     {
-                        if (RReamin < C_INBUFFER_LENGTH)
+                        if (RRemain < C_INBUFFER_LENGTH)
                         {
-                            RLen = (int)RReamin;
+                            RLen = (int)RRemain;
                         }
 
                         Reader.Read(Read, 0, RLen);
-                        RReamin -= RLen;
+                        RRemain -= RLen;
 
                         RTN = DigestUpdateAPI(HashHandle, Read, (UInt32)RLen);
                         if (RTN != SKFAPI.SAR_OK)
@@ -784,15 +784,15 @@ namespace RendaTia.MulTiCAComSrv
 
                                     int RLen = C_INBUFFER_LENGTH;
                                     UInt32 WLen = C_OUTBUFFER_LENGTH;
-                                    long RReamin = RFile.Length;
+                                    long RRemain = RFile.Length;
 
-                                    while (RReamin != 0)
+                                    while (RRemain != 0)
                                     {
-                                        if (RReamin < C_INBUFFER_LENGTH)
+                                        if (RRemain < C_INBUFFER_LENGTH)
                                         {
-                                            RLen = (int)RReamin;
+                                            RLen = (int)RRemain;
                                         }
-                                        RReamin -= RLen;
+                                        RRemain -= RLen;
 
                                         RFile.Read(Read, 0, RLen);
 
@@ -806,7 +806,7 @@ namespace RendaTia.MulTiCAComSrv
                                         }
                                         WFile.Write(Out, 0, (int)WLen);
 
-                                        if (RReamin == 0)
+                                        if (RRemain == 0)
                                         {
                                             WLen = C_OUTBUFFER_LENGTH;
                                             RTN = EncryptFinalAPI(KeyHandle, Out, out WLen);
@@ -887,15 +887,15 @@ namespace RendaTia.MulTiCAComSrv
 
                                 int RLen = C_INBUFFER_LENGTH;
                                 UInt32 WLen = C_OUTBUFFER_LENGTH;
-                                long RReamin = RFile.Length;
+                                long RRemain = RFile.Length;
 
-                                while (RReamin != 0)
+                                while (RRemain != 0)
                                 {
-                                    if (RReamin < C_INBUFFER_LENGTH)
+                                    if (RRemain < C_INBUFFER_LENGTH)
                                     {
-                                        RLen = (int)RReamin;
+                                        RLen = (int)RRemain;
                                     }
-                                    RReamin -= RLen;
+                                    RRemain -= RLen;
 
                                     RFile.Read(Read, 0, RLen);
 
@@ -909,7 +909,7 @@ namespace RendaTia.MulTiCAComSrv
                                     }
                                     WFile.Write(Out, 0, (int)WLen);
 
-                                    if (RReamin == 0)
+                                    if (RRemain == 0)
                                     {
                                         WLen = C_OUTBUFFER_LENGTH;
                                         RTN = DecryptFinalAPI(KeyHandle, Out, out WLen);

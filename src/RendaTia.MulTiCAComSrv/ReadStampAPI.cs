@@ -91,7 +91,7 @@ namespace RendaTia.MulTiCAComSrv
         }
 
         /// <summary>数组转结构体</summary>
-        public static Object BytesToStuct(Byte[] bytes, Type type)
+        public static Object BytesToStruct(Byte[] bytes, Type type)
         {
             Int32 size = Marshal.SizeOf(type);
 

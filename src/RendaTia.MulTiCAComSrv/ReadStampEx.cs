@@ -42,7 +42,7 @@ namespace RendaTia.MulTiCAComSrv
                 for (Int32 Index = 0; Index < Count; Index++)
                 {
                     // Each seal's buffer is sized from an empty KGStampData so the second call can
-                    // fill a whole struct that BytesToStuct then reads back.
+                    // fill a whole struct that BytesToStruct then reads back.
                     Buffer = StructToBytes(new KGStampData());
                     BufferLength = (uint)Buffer.Length;
                     // 获取图片大小
@@ -56,7 +56,7 @@ namespace RendaTia.MulTiCAComSrv
                         break;
                     }
 
-                    KGStampData kgStampData = (KGStampData)BytesToStuct(Buffer, typeof(KGStampData));
+                    KGStampData kgStampData = (KGStampData)BytesToStruct(Buffer, typeof(KGStampData));
                     Logger.Log("KG_GetSealInfoAPI 第二次执行！结构体中图片大小字段返回：" + Convert.ToString(kgStampData.dwPicSize));
 
                     // 获取主体数据
@@ -94,7 +94,7 @@ namespace RendaTia.MulTiCAComSrv
                     // The element name "Heigth" is part of the output format that callers read, so
                     // renaming it changes the XML.
                     XmlElement SealHeigth = XDoc.CreateElement("Heigth");
-                    SealHeigth.InnerText = Convert.ToString(kgStampData.dwPicHigth);
+                    SealHeigth.InnerText = Convert.ToString(kgStampData.dwPicHeight);
                     Seal.AppendChild(SealHeigth);
 
                     XmlElement SealData = XDoc.CreateElement("Data");

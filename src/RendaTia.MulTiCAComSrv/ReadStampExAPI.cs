@@ -84,7 +84,7 @@ namespace RendaTia.MulTiCAComSrv
             return bytes;
         }
 
-        public static Object BytesToStuct(byte[] bytes, Type type)
+        public static Object BytesToStruct(byte[] bytes, Type type)
         {
             //得到结构体的大小
             int size = Marshal.SizeOf(type);

@@ -33,13 +33,13 @@ namespace RendaTia.MulTiCACore
             ManagementScope scope = new ManagementScope("root\\CIMV2");
             scope.Options.EnablePrivileges = true;
 
-            WqlEventQuery Inserterrquery = new WqlEventQuery("__InstanceCreationEvent", withinInterval, "TargetInstance isa 'Win32_USBControllerDevice'");
-            InsertWatcher = new ManagementEventWatcher(scope, Inserterrquery);
+            WqlEventQuery InsertQuery = new WqlEventQuery("__InstanceCreationEvent", withinInterval, "TargetInstance isa 'Win32_USBControllerDevice'");
+            InsertWatcher = new ManagementEventWatcher(scope, InsertQuery);
             InsertWatcher.EventArrived += new EventArrivedEventHandler(OnInsertUSB);
             InsertWatcher.Start();
 
-            WqlEventQuery Removeerrquery = new WqlEventQuery("__InstanceDeletionEvent", withinInterval, "TargetInstance isa 'Win32_USBControllerDevice'");
-            RemoveWatcher = new ManagementEventWatcher(scope, Removeerrquery);
+            WqlEventQuery RemoveQuery = new WqlEventQuery("__InstanceDeletionEvent", withinInterval, "TargetInstance isa 'Win32_USBControllerDevice'");
+            RemoveWatcher = new ManagementEventWatcher(scope, RemoveQuery);
             RemoveWatcher.EventArrived += new EventArrivedEventHandler(OnRemoveUSB);
             RemoveWatcher.Start();
         }
@@ -79,8 +79,8 @@ namespace RendaTia.MulTiCACore
         {
             if (InsertKeyEvent != null)
             {
-                string DeviceInfoArr = DeviceInfo(e);
-                try { InsertKeyEvent(DeviceInfoArr); } catch { }
+                string Info = DeviceInfo(e);
+                try { InsertKeyEvent(Info); } catch { }
             }
         }
 
@@ -88,8 +88,8 @@ namespace RendaTia.MulTiCACore
         {
             if (RemoveKeyEvent != null)
             {
-                string DeviceInfoArr = DeviceInfo(e);
-                try { RemoveKeyEvent(DeviceInfoArr); } catch { }
+                string Info = DeviceInfo(e);
+                try { RemoveKeyEvent(Info); } catch { }
             }
         }
     }

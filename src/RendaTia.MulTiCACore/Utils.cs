@@ -84,14 +84,14 @@ namespace RendaTia.MulTiCACore
         public static string GetRandomString(int Length)
         {
             string Range = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ!\"#$%&'()*+,-./:;<=>?@[\\]^_`{|}~";
-            byte[] Radom = new byte[4];
-            RNGCryptoServiceProvider Seed = new RNGCryptoServiceProvider();
+            byte[] Bytes = new byte[4];
+            RNGCryptoServiceProvider Generator = new RNGCryptoServiceProvider();
             string rand = "";
             for (int i = 0; i < Length; i++)
             {
                 // The remainder by the range's length puts the index between 0 and 93.
-                Seed.GetBytes(Radom);
-                rand = rand + Range.Substring((int)(BitConverter.ToUInt32(Radom, 0) % (uint)Range.Length), 1);
+                Generator.GetBytes(Bytes);
+                rand = rand + Range.Substring((int)(BitConverter.ToUInt32(Bytes, 0) % (uint)Range.Length), 1);
             }
             return rand;
         }

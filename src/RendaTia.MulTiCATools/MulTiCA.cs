@@ -21,13 +21,13 @@ namespace RendaTia.MulTiCATools
             // An index already held is skipped, so a poll retried after an error adds no duplicate.
             if (DicPIN.ContainsKey(KeyIndex)) return;
             // The key's info is read before the issuer check, so rejected keys are still queried.
-            MulTiCAInfo usbKeySlstrInfo = new MulTiCAInfo(KeyIndex, MulTiCACom.GetKeyInfo(KeyIndex));
+            MulTiCAInfo info = new MulTiCAInfo(KeyIndex, MulTiCACom.GetKeyInfo(KeyIndex));
             //判断是否是指定颁发者发的key
-            if (IssuerCN.Contains(usbKeySlstrInfo.SigningCertificate.Issuer.CN.Trim()))
+            if (IssuerCN.Contains(info.SigningCertificate.Issuer.CN.Trim()))
             {
                 // The list and DicPIN must stay in step. CachedPassword, ChangeUserPIN and the PIN
                 // fallbacks index DicPIN directly and throw for an index not added here.
-                MulTiCAInfoList.Add(usbKeySlstrInfo);
+                MulTiCAInfoList.Add(info);
                 // An empty string means no PIN is cached for this key.
                 DicPIN.Add(KeyIndex, "");
                 try
@@ -43,7 +43,7 @@ namespace RendaTia.MulTiCATools
             }
             else
             {
-                Logger.Log("该key不是要使用的key" + usbKeySlstrInfo.SigningCertificate.Issuer.CN);
+                Logger.Log("该key不是要使用的key" + info.SigningCertificate.Issuer.CN);
             }
 
         }
@@ -143,10 +143,10 @@ namespace RendaTia.MulTiCATools
         {
             get
             {
-                foreach (MulTiCAInfo usbkeyslstr in MulTiCAInfoList)
+                foreach (MulTiCAInfo info in MulTiCAInfoList)
                 {
-                    if (usbkeyslstr.Index.Equals(Index))
-                        return usbkeyslstr;
+                    if (info.Index.Equals(Index))
+                        return info;
                 }
                 return default(MulTiCAInfo);
             }
@@ -170,9 +170,9 @@ namespace RendaTia.MulTiCATools
         internal bool ContainsKeyIndex(String KeyIndex)
         {
             /* 这里的Index都指的是USBKey的SN */
-            foreach (MulTiCAInfo usbKeySlstrInfo in MulTiCAInfoList)
+            foreach (MulTiCAInfo info in MulTiCAInfoList)
             {
-                if (usbKeySlstrInfo.Index.Equals(KeyIndex))
+                if (info.Index.Equals(KeyIndex))
                     return true;
             }
             return false;
@@ -264,33 +264,33 @@ namespace RendaTia.MulTiCATools
             XmlElement rootE = doc.CreateElement("USB"); //创建根节点
             doc.AppendChild(rootE); //将根节点添加进文件
 
-            foreach (MulTiCAInfo usbkeyslstrInfo in MulTiCAInfoList)
+            foreach (MulTiCAInfo info in MulTiCAInfoList)
             {
                 XmlElement EItem = doc.CreateElement("USBKey");
                 XmlElement EUSBKeyIndex = doc.CreateElement("Index");
-                EUSBKeyIndex.InnerText = usbkeyslstrInfo.Index;
+                EUSBKeyIndex.InnerText = info.Index;
                 EItem.AppendChild(EUSBKeyIndex);
 
                 XmlElement EUSBKeySN = doc.CreateElement("SerialNumber");
-                EUSBKeySN.InnerText = usbkeyslstrInfo.SerialNumber;
+                EUSBKeySN.InnerText = info.SerialNumber;
                 EItem.AppendChild(EUSBKeySN);
 
                 XmlElement ESubjectCN = doc.CreateElement("SubjectCN");
-                ESubjectCN.InnerText = usbkeyslstrInfo.SigningCertificate.Subject.CN;
+                ESubjectCN.InnerText = info.SigningCertificate.Subject.CN;
                 EItem.AppendChild(ESubjectCN);
 
                 XmlElement EIssuerCN = doc.CreateElement("IssuerCN");
-                EIssuerCN.InnerText = usbkeyslstrInfo.SigningCertificate.Issuer.CN;
+                EIssuerCN.InnerText = info.SigningCertificate.Issuer.CN;
                 EItem.AppendChild(EIssuerCN);
 
                 XmlElement ENotBefore = doc.CreateElement("NotBefore");
                 // Fixed 24-hour format, for example 2020-01-05 14:03:09, independent of the
                 // current culture.
-                ENotBefore.InnerText = usbkeyslstrInfo.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss");
+                ENotBefore.InnerText = info.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss");
                 EItem.AppendChild(ENotBefore);
 
                 XmlElement ENotAfter = doc.CreateElement("NotAfter");
-                ENotAfter.InnerText = usbkeyslstrInfo.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss");
+                ENotAfter.InnerText = info.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss");
                 EItem.AppendChild(ENotAfter);
 
                 //追加到根节点
@@ -307,10 +307,10 @@ namespace RendaTia.MulTiCATools
         {
             string MulTiCAJsonInfo = "";
             var Json = new System.Web.Script.Serialization.JavaScriptSerializer();
-            foreach (MulTiCAInfo usbkeyslstrInfo in MulTiCAInfoList)
+            foreach (MulTiCAInfo info in MulTiCAInfoList)
             {
                 // Each item is prefixed with a comma. With two keys this builds ",{...},{...}".
-                MulTiCAJsonInfo += @",{""Index"":""" + usbkeyslstrInfo.Index + @""",""SerialNumber"": """ + usbkeyslstrInfo.SerialNumber + @""",""SubjectCN"":" + Json.Serialize(usbkeyslstrInfo.SigningCertificate.Subject.CN) + @",""IssuerCN"":" + Json.Serialize(usbkeyslstrInfo.SigningCertificate.Issuer.CN) + @",""NotBefore"":""" + usbkeyslstrInfo.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss") + @""",""NotAfter"":""" + usbkeyslstrInfo.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss") + @"""}";
+                MulTiCAJsonInfo += @",{""Index"":""" + info.Index + @""",""SerialNumber"": """ + info.SerialNumber + @""",""SubjectCN"":" + Json.Serialize(info.SigningCertificate.Subject.CN) + @",""IssuerCN"":" + Json.Serialize(info.SigningCertificate.Issuer.CN) + @",""NotBefore"":""" + info.SigningCertificate.NotBefore.ToString("yyyy-MM-dd HH:mm:ss") + @""",""NotAfter"":""" + info.SigningCertificate.NotAfter.ToString("yyyy-MM-dd HH:mm:ss") + @"""}";
             }
             // The leading comma is cut and brackets are added, giving "[{...},{...}]". With no
             // keys the result is "" rather than "[]".
