@@ -632,8 +632,7 @@ namespace WebSocketDemo.Handler
         }
         public int OCX_EnableToolBarButton(int buttonID, bool isEnable)
         {
-            int ret = axPDFView1.EnableToolBarButton(buttonID, isEnable);
-            return ret;
+            return axPDFView1.EnableToolBarButton(buttonID, isEnable);
         }
 
         public int OCX_SNCAOpenPdf()
@@ -651,41 +650,32 @@ namespace WebSocketDemo.Handler
        public int OCX_SNCAOpenPdfByPath(string path,int type)
         {
            
-            int ret = axPDFView1.SNCAOpenPdfByPath(path,type);
-            return ret;
+            return axPDFView1.SNCAOpenPdfByPath(path,type);
         }
 
         public string OCX_GetFilePath()
         {
 
-            string ret = "";
-            ret = axPDFView1.GetFilePath();
-            return ret;
+            return axPDFView1.GetFilePath();
         }
         public int OCX_CloseFile()
         {
 
-            int ret = -1;
-            ret = axPDFView1.CloseFile();
-            return ret;
+            return axPDFView1.CloseFile();
         }
         public int OCX_PrintFile()
         {
 
-            int ret = -1;
-            ret = axPDFView1.PrintFile();
-            return ret;
+            return axPDFView1.PrintFile();
         }
 
         public int OCX_SaveAs(string path,int type)
         {
-            int ret = axPDFView1.SaveAs(path, type);
-            return ret;
+            return axPDFView1.SaveAs(path, type);
         }
         public int OCX_GetStamp(int type)
         {
-            int ret = axPDFView1.Stamp(type);
-            return ret;
+            return axPDFView1.Stamp(type);
         }
         public int OCX_SaveToFile(string path)
         {
@@ -710,20 +700,17 @@ namespace WebSocketDemo.Handler
         public int OCX_UploadToUrl(string path, string res)
         {
             
-            int ret = axPDFView1.UpLoadToUrl(path, res);
-            return ret;
+            return axPDFView1.UpLoadToUrl(path, res);
         }
         public int OCX_GetPageCounts()
         {
             
-            int ret = axPDFView1.GetPageCounts();
-            return ret;
+            return axPDFView1.GetPageCounts();
         }
         public int OCX_GetCurPageNo()
         {
             
-            int ret = axPDFView1.GetCurPageNo();
-            return ret;
+            return axPDFView1.GetCurPageNo();
         }
         public int OCX_SetPageIndex(int index)
         {
@@ -740,9 +727,7 @@ namespace WebSocketDemo.Handler
         }
         public int OCX_GoToBookMarkByBookMarkName(string bookmarkname)
         {
-            int ret = -1;
-            ret = axPDFView1.GoToBookMarkByBookMarkName(bookmarkname);
-            return ret;
+            return axPDFView1.GoToBookMarkByBookMarkName(bookmarkname);
         }
         public int OCX_TZSignByPos3(string pages, int x, int y)
         {
@@ -773,30 +758,21 @@ namespace WebSocketDemo.Handler
         }
         public string OCX_GetRealSignature(string param)
         {
-            string ret = "";
-            ret = axPDFView1.GetRealSignature(param);
-            return ret;
+            return axPDFView1.GetRealSignature(param);
         }
 
         public string OCX_GetRealSignatures(string param)
         {
-            string ret = "";
-            ret = axPDFView1.GetRealSignatures(param);
-            return ret;
+            return axPDFView1.GetRealSignatures(param);
         }       
 
         public int OCX_GetCurrentSignatureCount()
         {
-            int ret = -1;
-
-            ret = axPDFView1.GetCurrentSignatureCount();
-            return ret;
+            return axPDFView1.GetCurrentSignatureCount();
         }
         public int OCX_TZGetUserSignCount(string certcode)
         {
-            int ret = -1;
-            ret = axPDFView1.TZGetUserSignCount(certcode);
-            return ret;
+            return axPDFView1.TZGetUserSignCount(certcode);
         }
         public bool OCX_MergeRealSignature(int type,string filename,string signdata)
         {
@@ -818,9 +794,7 @@ namespace WebSocketDemo.Handler
         }
         public int OCX_SetTSAMode(int mode,string strUrl,int port)
         {
-            int ret = -1;
-            ret = axPDFView1.SetTSAMode(mode, strUrl, port);
-            return ret;
+            return axPDFView1.SetTSAMode(mode, strUrl, port);
         }
 
         public void OCX_SearchStr(string strkey,int cases,int mode)
@@ -830,16 +804,12 @@ namespace WebSocketDemo.Handler
 
         public int OCX_SearchNext()
         {
-            int ret = 0;
-            ret = axPDFView1.SearchNext();
-            return ret;
+            return axPDFView1.SearchNext();
         }
 
         public int OCX_SearchPrev()
         {
-            int ret = 0;
-            ret = axPDFView1.SearchPrev();
-            return ret;
+            return axPDFView1.SearchPrev();
         }
 
         public void OCX_ShowOutline(int bshow)
