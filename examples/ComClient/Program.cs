@@ -3,8 +3,8 @@ using System.Linq;
 using RendaTia.MulTiCAComSrv;
 
 /// <summary>
-/// COM客户端示例：Windows上004的MulTiCA经ProgID "MulTiCA.MulTiCACom"调用COM服务，
-/// 这里直接创建002的MulTiCA，列出钥匙并执行命令行指定的一个操作。
+/// COM客户端示例：Windows上RendaTia.MulTiCATools的MulTiCA经ProgID "MulTiCA.MulTiCACom"调用COM服务，
+/// 这里直接创建RendaTia.MulTiCAComSrv的MulTiCA，列出钥匙并执行命令行指定的一个操作。
 /// 用法：mono bin/ComClient.exe [操作 参数...]
 /// </summary>
 static class Program
